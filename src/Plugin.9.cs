@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using Newtonsoft.Json;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace QuestForge
+{
+    public partial class Plugin : BaseUnityPlugin
+    {
+        /// <summary>
+        /// Browser state starts on the "All" category with nothing selected.
+        /// </summary>
+        private string browserKind = "", browserCategory = "All", browserSelected = "";
+        private readonly Dictionary<string,Sprite> modelIcons = new Dictionary<string,Sprite>(StringComparer.Ordinal);
+        // Network protocol/state and request timing
+        private sealed class StateMessage { public string nonce, epoch, revision, worldId, json; }
+        /// <summary>
+        /// A kill report carries the killer as a long, the same key type that hitOwners maps hit
+        /// ids to.
+        /// </summary>
+        private sealed class KillMessage { public string epoch, id, prefab; public int stars; public long killer; }
+        /// <summary>
+        /// Empty strings stand for co-op values not yet known.
+        /// </summary>
+        private string coopNonce="", hostEpoch="", hostRevision="", hostJson="", remoteEpoch="", remoteRevision="", remoteWorldId="", appliedRevision="";
+        private float lastReply=-1000f;
+        private readonly Dictionary<long,float> requestTimes = new Dictionary<long,float>();
+        private readonly Dictionary<string,float> killSeen = new Dictionary<string,float>();
+        private readonly Dictionary<int,long> hitOwners = new Dictionary<int,long>();
+        // XP browser, filters and unsaved catalog edits
+        private string enemyXpCategory = "All", enemyXpQuery = "", enemyXpFilter = "";
+        private readonly Dictionary<string,string> enemyXpEdits = new Dictionary<string,string>(StringComparer.Ordinal);
+        private readonly Dictionary<string,Sprite> itemIcons = new Dictionary<string,Sprite>(StringComparer.Ordinal);
+        private float levelEffectStart=-100f;
+        /// <summary>
+        /// Starts at -1, which no Unity frame count reaches.
+        /// </summary>
+        private int escapeHandledFrame=-1;
+        private string merchantShopFilter="";
+        private readonly Dictionary<string,NpcMotion> npcMotion = new Dictionary<string,NpcMotion>();
+        /// <summary>
+        /// Per-NPC animation and movement state. Animation objects are held as object and reached
+        /// through stored MethodInfo values, so this class names no animation type directly.
+        /// </summary>
+        private sealed class NpcMotion {
+            public GameObject root;
+            public Transform anchor;
+            public UnityEngine.Component animator;
+            public object clip;
+            public System.Reflection.MethodInfo setTime, evaluate, destroy, sample;
+            public object avatar;
+            public object graph;
+            public object playable;
+            /// <summary>
+            /// length and phase are floats kept per NPC, so each NPC carries its own clip length
+            /// and offset.
+            /// </summary>
+            public float length, phase;
+            public bool looping;
+            public bool failed, ready, enabled, face;
+            public bool turned;
+            public float yaw;
+            public bool viking;
+            public Vector3 position, anchorPosition, home, target;
+            public bool hasTarget, patrolSide;
+            public string behaviour;
+            public float radius;
+            public float waitUntil;
+            public object idleClip, walkClip;
+            public Quaternion anchorRotation;
+        }
+        private readonly HashSet<string> motionWarnings = new HashSet<string>();
+        /// <summary>
+        /// One shared instance is reused, because several System.Random objects created close
+        /// together can share a time-based seed and give the same sequence.
+        /// </summary>
+        private readonly System.Random greetingRandom = new System.Random();
+        private readonly List<NpcMotion> nearbyMotion = new List<NpcMotion>();
+        private sealed class MarkerView { public RectTransform root; public Text name, symbol; public Npc npc; }
+        private readonly Dictionary<string,MarkerView> markers = new Dictionary<string,MarkerView>();
+        private int targetFrame=-1;
+        private readonly Dictionary<string,Vector3> npcHeads = new Dictionary<string,Vector3>();
+        private string status="";
+        private readonly Dictionary<string,GameObject> visuals = new Dictionary<string,GameObject>();
+        /// <summary>
+        /// hits and credited are both keyed by int, so one int key can look up an entry in each.
+        /// </summary>
+        private readonly Dictionary<int,float> hits=new Dictionary<int,float>(), credited=new Dictionary<int,float>();
+        private string tab="", talkId="";
+        private readonly HashSet<string> visualFailures=new HashSet<string>();
+        /// <summary>
+        /// Ordinal keys, so ids differing only in case stay separate pins.
+        /// </summary>
+        private readonly Dictionary<string,QuestPin> questPins = new Dictionary<string,QuestPin>(StringComparer.Ordinal);
+        private sealed class QuestPin { internal object pin; internal Vector3 position; internal string name; }
+
+        private readonly QuestNoticeRules noticeRules=new QuestNoticeRules();
+        private readonly List<Notice> questNotices = new List<Notice>();
+        private string noticeDisplay="";
+        private sealed class Notice { internal string quest,text; internal int index; internal float until; }
+        private readonly Dictionary<string,AudioClip> questClips = new Dictionary<string,AudioClip>();
+        private readonly ParallelWindowsAudio parallelEventAudio = new ParallelWindowsAudio();
+        private readonly Dictionary<string,byte[]> eventPcm = new Dictionary<string,byte[]>();
+        private string rewardChoiceQuest="";
+        /// <summary>
+        /// -1 is no valid list index, so it marks that no reward has been chosen yet.
+        /// </summary>
+        private int rewardChoice=-1;
+        private string adminPage="NPCs", search="";
+        private string npcPage="Details", npcFilter="", questFilter="";
+        private Npc npcDraft=new Npc();
+        private Quest questDraft=new Quest();
+        private string npcSection="General", questSection="General";
+        private string journalSection="Active", xpSection="Levels";
+        /// <summary>
+        /// uiDirty and resetScroll start true.
+        /// </summary>
+        private bool uiDirty=true; private bool resetScroll=true; private string loggedTab="";
+        /// <summary>
+        /// Unity colour channels run 0 to 1; ink is almost fully opaque at alpha .99.
+        /// </summary>
+        private readonly Color gold=new Color(.92f,.75f,.39f), pale=new Color(.94f,.91f,.84f), ink=new Color(.105f,.08f,.055f,.99f), buttonColor=new Color(.25f,.19f,.12f,1), bronze=new Color(.48f,.33f,.17f,1), darkWood=new Color(.16f,.115f,.075f,1), parchment=new Color(.86f,.77f,.6f,1), parchmentInk=new Color(.18f,.12f,.075f,1);
+        string deleteNpcId="", deleteQuestId=""; string storyQuestId="", journalQuestId="";
+        private readonly Dictionary<string,string[]> vikingEquipmentCache=new Dictionary<string,string[]>();
+        private string vikingTab="Appearance";
+        private readonly Dictionary<string,List<Material>> vikingMaterials=new Dictionary<string,List<Material>>();
+    }
+}
