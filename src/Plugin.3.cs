@@ -17,6 +17,7 @@ using UnityEngine.UI;
 
 namespace QuestForge
 {
+    [BepInPlugin("se.questforge.local", "QuestForge", "1.0.0")]
     public partial class Plugin : BaseUnityPlugin
     {
         void TickMarkers()
@@ -44,16 +45,16 @@ namespace QuestForge
                     Npc[] nearby = world.npcs.Where(n => Vector3.Distance(at, NpcLocation(n)) <= 40f).OrderBy(n => Vector3.Distance(at, NpcLocation(n))).Take(16).ToArray();
                     HashSet<string> ids = new HashSet<string>(nearby.Select(n => n.id));
                     foreach (string id in markers.Keys.ToArray()) if (!ids.Contains(id)) RemoveMarker(id);
-                    Progress[] active = player.progress.Where(p => p != null && !p.completed).ToArray();
+                    Progress[] active = player.progress.Where(p => p != null && p.active).ToArray();
                     Dictionary<string, int> countCache = new Dictionary<string, int>();
                     // An NPC is offering only if some quest of theirs has no progress entry at
                     // all. Completed quests still have entries, so they are never offered again.
-                    HashSet<string> offering = new HashSet<string>(world.quests.Where(q => ids.Contains(q.npcId) && !player.progress.Any(p => p.questId == q.id)).Select(q => q.npcId));
+                    HashSet<string> offering = new HashSet<string>(world.quests.Where(q => ids.Contains(q.giver) && !player.progress.Any(p => p.quest == q.id)).Select(q => q.giver));
                     // Item counts are cached per rebuild, so a prefab needed by several quests or
                     // NPCs is counted only once.
                     Func<string, int> count = prefab =>
                     {
-                        if (!countCache.TryGetValue(prefab, out int amount)) countCache[prefab] = amount = GameApi.CountItem(prefab);
+                        if (!countCache.TryGetValue(prefab, out int amount)) countCache[prefab] = amount = GameApi.Count(prefab);
                         return amount;
                     };
                     foreach (Npc n in nearby)
@@ -80,7 +81,7 @@ namespace QuestForge
                         }
                         view.npc = n;
                         if (view.name.text != n.name) view.name.text = n.name;
-                        Progress[] own = active.Where(p => p.npcId == n.id).ToArray();
+                        Progress[] own = active.Where(p => p.snapshot != null && p.snapshot.turnIn == n.id).ToArray();
                         bool ready = false;
                         foreach (Progress p in own)
                         {
@@ -462,6 +463,7 @@ namespace QuestForge
         /// Only letters, digits and '-' are kept, so "My World_2" becomes "MyWorld2".
         /// </summary>
         static string Safe(string id) { return new string(id.Where(c => char.IsLetterOrDigit(c) || c == '-').ToArray()); }
+        bool ReadyToPlay() => !blocked && world != null && player != null && session != null && sessionPlayer != null && sessionPlayer == GameApi.Player;
 
         IEnumerable<Progress> AllProgress()
         {

@@ -263,4 +263,15 @@ public partial class Plugin : BaseUnityPlugin {
     private void ToggleField(string label, bool value, Action<bool> changed) => Btn((value?"[X]  ":"[ ]  ")+label, () => changed(!value));
     private void Pick(string label, string value, IEnumerable<string> options, Action<string> cb) { Label(label); Btn(string.IsNullOrEmpty(value)?"Choose...":Display(value), () => Choose(label,options,cb)); }
 
+
+    private void NavTabs(string[] labels, string selected, Action<string> onSelect) => throw new NotImplementedException("issue 5");
+    private void ResetNavigation() => throw new NotImplementedException("issue 5");
+    private void FinishNavigation() => throw new NotImplementedException("issue 5");
+    private void SetFooterAction(string label, Action action) => throw new NotImplementedException("issue 5");
+    private void LoadScrollSettings() => scrollSpeed = Config.Bind("Interface", "ScrollSpeed", 30f, "Mouse wheel scroll speed of the menus.");
+    private float EffectiveScrollSpeed() => throw new NotImplementedException("issue 5");
+    private void CreateScrollBar(RectTransform menu) => throw new NotImplementedException("issue 5");
+    private void LoadKeys() { talkKey = Config.Bind("Keys", "Talk", KeyCode.E, "Talk to or trade with the NPC you look at (the game's Use key).").Value; adminKey = Config.Bind("Keys", "Admin", KeyCode.F7, "Open the world editor (host only).").Value; journalKey = Config.Bind("Keys", "Journal", KeyCode.J, "Open the quest journal.").Value; }
+    private void InterfaceSettings() => throw new NotImplementedException("issue 5");
+    private void ResetQuestSection() { questSection = "General"; objectiveIndex = 0; rewardPage = 0; }
 }

@@ -394,5 +394,7 @@ namespace QuestForge
             }).OrderBy(x=>x)).ToArray();
         }
         private void VikingPick(string slot,string value,Action<string> save){Pick(slot,string.IsNullOrEmpty(value)?"None":value,VikingOptions(slot),v=>save(v=="None"?"":v));}
+        private void BuildEnemyXpEditor()=>throw new NotImplementedException("issue 7");
+        private void ResetEnemyXpEditor(){enemyXpEdits.Clear();enemyXpCategory="All";enemyXpQuery="";enemyXpFilter="";}
     }
 }

@@ -326,5 +326,10 @@ namespace QuestForge
             catch(Exception ex)
             { if(copy!=null) { copy.SetActive(false); UnityEngine.Object.Destroy(copy); } MotionWarn("viking-gear:"+name,"Viking item skipped: "+name+": "+ex.GetBaseException().Message); }
         }
+        void ResetAssetBrowser(){ browserKind=""; browserCategory="All"; browserSelected=""; }
+        void BrowserBackTab()=>throw new NotImplementedException("issue 6");
+        void BuildAssetBrowser()=>throw new NotImplementedException("issue 6");
+        void ModelFields(Npc n)=>throw new NotImplementedException("issue 6");
+        void GreetingFields(Npc n)=>throw new NotImplementedException("issue 6");
     }
 }

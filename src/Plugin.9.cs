@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Newtonsoft.Json;
@@ -129,5 +130,78 @@ namespace QuestForge
         private readonly Dictionary<string,string[]> vikingEquipmentCache=new Dictionary<string,string[]>();
         private string vikingTab="Appearance";
         private readonly Dictionary<string,List<Material>> vikingMaterials=new Dictionary<string,List<Material>>();
+        // Core and session
+        internal static Plugin Instance;
+        private Harmony harmony;
+        private WorldData world;
+        private PlayerData player;
+        private bool blocked, playerDirty, claimBusy;
+        private Component sessionPlayer;
+        private string session, worldFile, playerFile;
+        private float nextScan, nextSave, nextSessionCheck;
+        // Co-op
+        private bool coopHost, coopOffline, coopWorldDirty;
+        private WorldData remoteWorld;
+        private float nextDamageWarning;
+        // Menu shell, scrolling and keys
+        private GameObject canvasRoot, menuRoot, hudRoot, fallbackEventSystem;
+        private RectTransform menuFrame, navigation, scrollArea, content, footerUp, footerDown, footerSave, bar, markerLayer, scrollbarTrack;
+        private ScrollRect menuScroll;
+        private Image pageBackground;
+        private Text panelTitle, panelSubtitle, footerSaveText, hudText, nearbyText, questNoticeText;
+        private Font uiFont;
+        private float rowY, navY, nextUiRetry, nextHud;
+        private bool uiFailureLogged, hudUiFailed, menuInputHeld;
+        private Action footerAction;
+        private KeyCode talkKey=KeyCode.E, adminKey, journalKey;
+        private ConfigEntry<float> scrollSpeed;
+        private List<string> choices;
+        private string choiceTitle="";
+        private int choiceIndex;
+        private Action<string> onChoice;
+        private int directoryPage, questDirectoryPage, npcQuestPage, objectiveIndex, journalPage, storyPage, rewardPage, merchantEditPage, merchantShopPage;
+        private bool storyShowList;
+        private HashSet<string> reviewedDeletionIds;
+        // Greetings and NPC motion
+        private float nextGreeting, greetingUntil;
+        private GameObject greetingObject;
+        private bool greetingIsPreview;
+        private List<string> greetingCatalog;
+        private ConfigEntry<bool> animateNpcs;
+        private float nextMotionSelection, nextMotion, lastMotion;
+        private bool movementApiChecked, directGround, raycastInstead;
+        private MethodInfo groundHeightMethod, linecastMethod;
+        private int obstacleMask;
+        // Quest helper, notices, sounds, level effect, markers and merchants
+        private ConfigEntry<bool> showQuestHelper, showQuestNotices, showHud, showMarkers, showLevelEffect, questSoundsEnabled, levelUpSoundEnabled;
+        private object questPinMap, questPinType;
+        private MethodInfo questPinAdd, questPinRemove;
+        private float nextQuestPinCheck, nextQuestPinWarning, nextNoticeCheck, nextNoticeWarning, nextAudioCleanup, nextLevelEffectFrame, nextMarkers, nextMarkerPosition, merchantNextBuy;
+        private bool questSoundWarning, unityQuestAudioFailed, levelEffectFailed, markerFailed, projectionWarning, merchantTalkShop, merchantBuying, merchantTradingFailed, itemIconFailureLogged;
+        private AudioSource questAudioSource;
+        private GameObject questAudioObject;
+        private int effectFrom, effectTo;
+        /// <summary>
+        /// Longer than the 0.8 s fade-out that ends it.
+        /// </summary>
+        private const float LevelEffectDuration=3f;
+        private RectTransform levelEffectRoot, levelTitleRect, levelSubtitleRect;
+        private Text levelTitle, levelSubtitle;
+        private Image[] levelRays;
+        private Npc cachedTarget;
+        private Type jotunnGui;
+        private MethodInfo jotunnBlockInput;
+        void TickCoop(Component local, float now)
+        {
+            coopHost = GameApi.IsHost(); coopOffline = GameApi.LocalOnly();
+            if (!coopHost && !coopOffline) throw new NotImplementedException("issue 8");
+        }
+        void PublishWorld() { if (!coopOffline) throw new NotImplementedException("issue 8"); }
+        void ApplyRemoteWorld() { if (!coopHost) throw new NotImplementedException("issue 8"); }
+        bool OwnsCharacter(Component character) => throw new NotImplementedException("issue 8");
+        long AttackerPeer(Component attacker) => throw new NotImplementedException("issue 8");
+        void CreditLocal(string prefab, int level) => throw new NotImplementedException("issue 8");
+        void ReportKill(Component target, long owner, string prefab, int level) => throw new NotImplementedException("issue 8");
+        void NetworkWarn(Exception e) { if (Time.unscaledTime >= nextDamageWarning) { nextDamageWarning = Time.unscaledTime + 10f; Logger.LogWarning("QuestForge co-op: " + e.Message); } }
     }
 }

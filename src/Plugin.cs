@@ -264,4 +264,7 @@ public partial class Plugin:BaseUnityPlugin{
     /// HashSet.Add returns false for a repeated key, so each key warns only once.
     /// </summary>
     void MotionWarn(string key,string message){if(motionWarnings.Add(key))Logger.LogWarning("QuestForge NPC animation: "+message);}
+    void StopGreeting(){GameObject g=greetingObject;greetingObject=null;greetingIsPreview=false;greetingUntil=0;if(g!=null){g.SetActive(false);UnityEngine.Object.Destroy(g);}}
+    void TickGreeting(float now){if(greetingObject!=null&&now>=greetingUntil)StopGreeting();}
+    bool PlayCustomGreeting(string name,Vector3 position,bool preview)=>throw new NotImplementedException("issue 6");
 }}
