@@ -394,7 +394,33 @@ namespace QuestForge
             }).OrderBy(x=>x)).ToArray();
         }
         private void VikingPick(string slot,string value,Action<string> save){Pick(slot,string.IsNullOrEmpty(value)?"None":value,VikingOptions(slot),v=>save(v=="None"?"":v));}
-        private void BuildEnemyXpEditor()=>throw new NotImplementedException("issue 7");
-        private void ResetEnemyXpEditor(){enemyXpEdits.Clear();enemyXpCategory="All";enemyXpQuery="";enemyXpFilter="";}
+        private void BuildEnemyXpEditor()
+        {
+            Label("XP per kill, times the enemy's level",true,34);
+            Pick("Category",enemyXpCategory,BrowseRules.Categories,v=>{enemyXpCategory=v;enemyXpPage=0;});
+            // The typed search applies only when Filter is clicked, so rebuilds keep the listed page.
+            Field("Search enemies",enemyXpQuery,v=>enemyXpQuery=v);
+            Btn("Filter enemies",()=>{enemyXpFilter=enemyXpQuery;enemyXpPage=0;MarkUiDirty(true);});
+            ToggleField("Custom XP only",enemyXpCustomOnly,v=>{enemyXpCustomOnly=v;enemyXpPage=0;});
+            string[] names=EnemyXpRules.Filter(GameApi.EnemyXpCatalog(),world.rules,enemyXpCategory,enemyXpFilter,enemyXpCustomOnly);
+            enemyXpPage=Mathf.Clamp(enemyXpPage,0,Math.Max(0,(names.Length-1)/6));
+            if(names.Length==0)Label("No enemies match.",false,34);
+            foreach(string name in names.Skip(enemyXpPage*6).Take(6))
+            {
+                string n=name;XpRule rule=world.rules.FirstOrDefault(r=>r.prefab==n);
+                // An unsaved edit holds the typed text, and a null edit removes the rule on save.
+                bool edited=enemyXpEdits.TryGetValue(n,out string text);
+                SectionLine();
+                Field(n+" XP",edited?text:rule?.xp.ToString(),v=>enemyXpEdits[n]=v);
+                if(edited?text!=null:rule!=null)Btn("Remove custom XP: "+n,()=>enemyXpEdits[n]=null);
+                else Label("Default XP: "+world.defaultXp,false,34);
+            }
+            if(names.Length>6)Pages(names.Length,6,enemyXpPage,v=>enemyXpPage=v);
+            SetFooterAction("Save enemy XP",()=>{
+                // Apply throws before anything changes, so an invalid value saves nothing.
+                try{world.rules=EnemyXpRules.Apply(world.rules,enemyXpEdits);}catch(ArgumentException e){status=e.Message;return;}
+                enemyXpEdits.Clear();SaveWorld();status="Enemy XP saved.";});
+        }
+        private void ResetEnemyXpEditor(){enemyXpEdits.Clear();enemyXpCategory="All";enemyXpQuery="";enemyXpFilter="";enemyXpPage=0;enemyXpCustomOnly=false;}
     }
 }

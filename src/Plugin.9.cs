@@ -36,6 +36,7 @@ namespace QuestForge
         // XP browser, filters and unsaved catalog edits
         private string enemyXpCategory = "All", enemyXpQuery = "", enemyXpFilter = "";
         private readonly Dictionary<string,string> enemyXpEdits = new Dictionary<string,string>(StringComparer.Ordinal);
+        private int enemyXpPage; private bool enemyXpCustomOnly;
         private readonly Dictionary<string,Sprite> itemIcons = new Dictionary<string,Sprite>(StringComparer.Ordinal);
         private float levelEffectStart=-100f;
         /// <summary>
