@@ -1,0 +1,78 @@
+// Stand-in for Unity's rendering and animation assets: renderers, meshes, materials, textures, fonts, animators and clips. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine {
+public class Renderer : Component {
+  Material[] mats = Array.Empty<Material>();
+  public bool enabled { get; set; } = true;
+  public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
+  public Material sharedMaterial { get => mats.FirstOrDefault(); set => mats = new[] { value }; }
+  internal virtual Mesh Shape => GetComponent<MeshFilter>()?.sharedMesh;
+  internal virtual Transform Frame => transform;
+  /// <summary>The mesh bounds carried into world space (an empty box at the transform without a mesh).</summary>
+  public Bounds bounds => World(Frame, Shape?.bounds ?? default);
+  internal static Bounds World(Transform t, Bounds local) {
+    Vector3 lo = local.min, hi = local.max; Bounds b = new(t.TransformPoint(lo), Vector3.zero);
+    for (int i = 1; i < 8; i++) b.Encapsulate(t.TransformPoint(new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y, (i & 4) != 0 ? hi.z : lo.z)));
+    return b;
+  }
+}
+public sealed class MeshRenderer : Renderer { }
+public sealed class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
+public sealed class SkinnedMeshRenderer : Renderer {
+  Transform[] bonesList = Array.Empty<Transform>();
+  public Mesh sharedMesh { get; set; }
+  public Transform[] bones { get => (Transform[])bonesList.Clone(); set => bonesList = (Transform[])(value ?? Array.Empty<Transform>()).Clone(); }
+  public Transform rootBone { get; set; }
+  internal override Mesh Shape => sharedMesh;
+  internal override Transform Frame => rootBone ?? transform;
+}
+public sealed class Mesh : Object { public Bounds bounds { get; set; } }
+
+public sealed class Shader : Object { }
+
+/// <summary>Properties exist once they are set (or copied from the source material).</summary>
+public class Material : Object {
+  readonly Dictionary<string, object> props = new();
+  public Shader shader { get; set; }
+  public Material(Shader shader) { this.shader = shader; }
+  public Material(Material source) { name = source.name; shader = source.shader; foreach (var p in source.props) props[p.Key] = p.Value; }
+  public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+  public bool HasProperty(string name) => props.ContainsKey(name);
+  public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
+  public void SetColor(string name, Color value) => props[name] = value;
+  public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
+  public void SetTexture(string name, Texture value) => props[name] = value;
+}
+
+public class Texture : Object { public virtual int width { get; set; } public virtual int height { get; set; } }
+public sealed class Texture2D : Texture { public Texture2D(int width, int height) { this.width = width; this.height = height; } }
+public sealed class Sprite : Object {
+  public Texture2D texture { get; private set; }
+  public Rect rect { get; private set; }
+  public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+}
+public sealed class Font : Object { }
+
+public sealed class Animator : Behaviour {
+  public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+  public Avatar avatar { get; set; }
+  public bool applyRootMotion { get; set; }
+  public bool fireEvents { get; set; } = true;
+}
+public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>(); }
+public sealed class Avatar : Object { }
+public sealed class AnimationEvent { public float time { get; set; } public string functionName { get; set; } }
+/// <summary>Length, looping and events are set by whoever builds the clip; sampling records the time and target it was given.</summary>
+public sealed class AnimationClip : Object {
+  public float length { get; set; }
+  public bool isLooping { get; set; }
+  public bool humanMotion { get; set; }
+  public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
+  public float LastSampleTime { get; private set; } = -1;
+  public GameObject LastSampled { get; private set; }
+  public void SampleAnimation(GameObject go, float time) { LastSampled = go; LastSampleTime = time; }
+}
+}
