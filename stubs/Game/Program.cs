@@ -1,0 +1,25 @@
+// Stand-in game's entry point: `dotnet run --project stubs/Game -- [--data DIR] [--world NAME] [--player NAME]`,
+// then one command a line, typed or piped in.
+using System;
+
+namespace GameHost {
+static class Program {
+  static int Main(string[] args) {
+    string data = "gamedata", world = "Meadowvale", player = "Viking";
+    for (int i = 0; i < args.Length; i += 2) {
+      string value = i + 1 < args.Length ? args[i + 1] : null;
+      if (value != null && args[i] == "--data") data = value; else if (value != null && args[i] == "--world") world = value; else if (value != null && args[i] == "--player") player = value;
+      else { Console.Error.WriteLine("Usage: Game [--data DIR] [--world NAME] [--player NAME]"); return 2; }
+    }
+    using var game = new GameSession(data, world, player, Console.Out);
+    bool piped = Console.IsInputRedirected;
+    while (!game.Ended) {
+      if (!piped) Console.Write("> ");
+      string line = Console.ReadLine(); if (line == null) break;
+      if (piped) Console.WriteLine("> " + line);
+      game.Run(line);
+    }
+    return 0;
+  }
+}
+}
