@@ -54,7 +54,7 @@ namespace BepInEx.Configuration {
     public T DefaultValue { get; }
     /// <summary>Setting it writes the file.</summary>
     public T Value { get=>value; set { this.value=value; ConfigFile.Save(); } }
-    internal override string Text=>Convert.ToString(value,CultureInfo.InvariantCulture)??"";
+    internal override string Text=>value is bool b?(b?"true":"false"):Convert.ToString(value,CultureInfo.InvariantCulture)??"";
     /// <summary>A value that does not parse keeps the default.</summary>
     internal override void Load(string text){
       try { value=typeof(T).IsEnum?(T)Enum.Parse(typeof(T),text,true):(T)Convert.ChangeType(text,typeof(T),CultureInfo.InvariantCulture); } catch(Exception e) when(e is FormatException||e is ArgumentException||e is InvalidCastException||e is OverflowException) {}

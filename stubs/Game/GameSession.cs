@@ -33,11 +33,11 @@ public sealed class GameSession : IDisposable {
     Engine.Reset(); GUIManager.BlockInput(false);
     Game.Output = ManualLogSource.Listener = Print; Console.SetError(new Lines(Print));
     Paths.ConfigPath = Path.Combine(DataDir, "BepInEx", "config"); Paths.PluginPath = Path.Combine(DataDir, "BepInEx", "plugins");
-    Directory.CreateDirectory(Paths.ConfigPath); Directory.CreateDirectory(Path.Combine(Paths.PluginPath, "sounds"));
+    Directory.CreateDirectory(Paths.ConfigPath);
     string here = Path.GetDirectoryName(typeof(GameSession).Assembly.Location);
     if (!File.Exists(Path.Combine(here, "QuestForge.dll"))) throw new FileNotFoundException("QuestForge.dll is not beside Game.dll; build stubs/Game");
     foreach (var f in Directory.GetFiles(here, "QuestForge.*").Concat(Directory.Exists(Path.Combine(here, "sounds")) ? Directory.GetFiles(Path.Combine(here, "sounds")) : new string[0]))
-      File.Copy(f, Path.Combine(Paths.PluginPath, Path.GetRelativePath(here, f)), true);
+    { string to = Path.Combine(Paths.PluginPath, Path.GetRelativePath(here, f)); Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to, true); }
     Chainloader.Start();
     world = new WorldMaker(DataDir, worldName, playerName);
     Print("World " + worldName + " loaded; " + playerName + " stands at (0, 0).");
