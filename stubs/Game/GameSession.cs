@@ -128,6 +128,8 @@ public sealed class GameSession : IDisposable {
     }
     if (g.GetComponent<InputField>() is InputField f && f.isActiveAndEnabled) { list.Add(new("input", f.text, f, row)); return; }
     if (g.GetComponent<Text>() is Text x && x.isActiveAndEnabled && x.text.Trim() != "") list.Add(new("text", x.text, x, row));
+    if (g.GetComponent<ScrollRect>() is ScrollRect s && s.content != null && s.viewport != null && s.content.rect.height > s.viewport.rect.height + 1)
+      list.Add(new("text", "(scrolled " + Mathf.RoundToInt((1 - s.verticalNormalizedPosition) * 100) + "% down)", s, null));
     foreach (Transform c in t) if (c.gameObject.activeSelf) Walk(c, list, menu);
   }
   void Show() {
