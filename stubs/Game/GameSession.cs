@@ -53,6 +53,7 @@ public sealed class GameSession : IDisposable {
 
   public string Run(string command) {
     now.Clear();
+    if (Ended) { Print("The game has ended"); return now.ToString(); }
     var a = (command ?? "").Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
     string rest = a.Length > 1 ? command.Trim().Substring(a[0].Length).Trim() : "";
     try {
@@ -76,6 +77,8 @@ public sealed class GameSession : IDisposable {
         default: Print("Unknown command: " + a[0] + " (commands: screen, key, click, type, wait, move, face, spawn, attack, give, inventory, skills, pins, sounds, quit)"); break;
       }
     } catch (Exception e) when (e is IndexOutOfRangeException or FormatException or OverflowException) { Print("Bad arguments: " + command); }
+    // As the engine does, an exception thrown by what a command triggers (a click handler, say) is logged.
+    catch (Exception e) { Print("Exception: " + e); }
     return now.ToString();
   }
 

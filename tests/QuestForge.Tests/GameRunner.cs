@@ -12,14 +12,14 @@ namespace QuestForge.Tests;
 /// <summary>Starts the stand-in game in-process in a fresh data folder and runs typed commands.</summary>
 sealed class GameRunner : IDisposable {
   public readonly string Dir = Path.Combine(Path.GetTempPath(), "questforge-" + Guid.NewGuid().ToString("N"));
-  public readonly GameSession Game;
+  public readonly GameSession Session;
   public string ConfigFile => Path.Combine(Dir, "BepInEx", "config", "se.questforge.local.cfg");
   /// <summary>config: .cfg lines written before the start.</summary>
   public GameRunner(string config = null) {
     Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
     if (config != null) File.WriteAllText(ConfigFile, config);
-    Game = new GameSession(Dir, "Testworld", "Tester");
+    Session = new GameSession(Dir, "Testworld", "Tester");
   }
-  public string Run(params string[] commands) => string.Concat(commands.Select(Game.Run));
-  public void Dispose() { Game.Dispose(); try { Directory.Delete(Dir, true); } catch (IOException) { } }
+  public string Run(params string[] commands) => string.Concat(commands.Select(Session.Run));
+  public void Dispose() { Session.Dispose(); try { Directory.Delete(Dir, true); } catch (IOException) { } }
 }
