@@ -16,18 +16,15 @@ public sealed class AudioClip : Object {
     Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
     return true;
   }
-  public bool GetData(float[] values, int offsetSamples) {
-    if (values == null || offsetSamples < 0) return false;
-    Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
-    return true;
-  }
 }
 
 public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
 public sealed class AudioSource : Behaviour {
-  /// <summary>Names of the clips played so far (Play and PlayOneShot), for a host to show and clear.</summary>
-  public static readonly List<string> Played = new();
+  /// <summary>One sound started by Play or PlayOneShot; ToString gives the clip name.</summary>
+  public readonly record struct Sound(string clip, Vector3 position, float spatialBlend, float volume) { public override string ToString() => clip; }
+  /// <summary>What has played so far, for a host to show and clear.</summary>
+  public static readonly List<Sound> Played = new();
   float started = float.NaN;
   public AudioClip clip { get; set; }
   public float volume { get; set; } = 1;
@@ -41,8 +38,9 @@ public sealed class AudioSource : Behaviour {
   public object outputAudioMixerGroup { get; set; }
   /// <summary>True from Play until the clip has run its length at this pitch (forever when looping), or until Stop.</summary>
   public bool isPlaying => !float.IsNaN(started) && clip != null && isActiveAndEnabled && (loop || Time.time - started < clip.length / Math.Max(pitch, 1e-3f));
-  public void Play() { if (clip == null || !isActiveAndEnabled) return; started = Time.time; Played.Add(clip.name); }
-  public void PlayOneShot(AudioClip clip, float volumeScale = 1) { if (clip != null && isActiveAndEnabled) Played.Add(clip.name); }
+  public void Play() { if (clip == null || !isActiveAndEnabled) return; started = Time.time; Log(clip, volume); }
+  public void PlayOneShot(AudioClip clip, float volumeScale = 1) { if (clip != null && isActiveAndEnabled) Log(clip, volume * volumeScale); }
+  void Log(AudioClip c, float v) => Played.Add(new(c.name, transform.position, spatialBlend, v));
   public void Stop() => started = float.NaN;
   internal override void Enabled() { if (playOnAwake) Play(); }
 }

@@ -27,22 +27,16 @@ public struct Vector2 {
 public struct Vector3 {
   public float x, y, z;
   public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-  public Vector3(float x, float y) : this(x, y, 0) { }
   public static Vector3 zero => new(0, 0, 0);
   public static Vector3 one => new(1, 1, 1);
   public static Vector3 up => new(0, 1, 0);
-  public static Vector3 down => new(0, -1, 0);
-  public static Vector3 right => new(1, 0, 0);
   public static Vector3 forward => new(0, 0, 1);
   public float magnitude => MathF.Sqrt(sqrMagnitude);
   public float sqrMagnitude => x * x + y * y + z * z;
   public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
   public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-  public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
   public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
   public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-  public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-  public static Vector3 MoveTowards(Vector3 a, Vector3 b, float step) { var d = b - a; float m = d.magnitude; return m <= step || m == 0 ? b : a + d / m * step; }
   public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
   public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
   public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -69,7 +63,6 @@ public struct Quaternion {
     static Quaternion Axis(float a, int i) { float s = MathF.Sin(a * Rad / 2), c = MathF.Cos(a * Rad / 2); return new(i == 0 ? s : 0, i == 1 ? s : 0, i == 2 ? s : 0, c); }
     return Axis(y, 1) * Axis(x, 0) * Axis(z, 2);
   }
-  public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
   public Vector3 eulerAngles {
     get {
       float sx = Math.Clamp(2 * (w * x - y * z), -1f, 1f);
@@ -102,8 +95,6 @@ public struct Color {
   public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
   public Color(float r, float g, float b) : this(r, g, b, 1) { }
   public static Color white => new(1, 1, 1);
-  public static Color black => new(0, 0, 0);
-  public static Color clear => new(0, 0, 0, 0);
   public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
   public static bool operator !=(Color x, Color y) => !(x == y);
   public override bool Equals(object o) => o is Color c && this == c;
@@ -114,18 +105,13 @@ public struct Color {
 public struct Rect {
   public float x, y, width, height;
   public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-  public Vector2 position => new(x, y);
   public Vector2 size => new(width, height);
-  public Vector2 center => new(x + width / 2, y + height / 2);
-  public float xMin => x; public float yMin => y; public float xMax => x + width; public float yMax => y + height;
-  public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
   public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
 public struct Bounds {
   public Vector3 center, extents;
   public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * .5f; }
-  public Vector3 size { get => extents * 2; set => extents = value * .5f; }
   public Vector3 min => center - extents;
   public Vector3 max => center + extents;
   public void Encapsulate(Vector3 p) { Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p); center = (lo + hi) * .5f; extents = (hi - lo) * .5f; }
@@ -133,15 +119,11 @@ public struct Bounds {
 }
 
 public static class Mathf {
-  public const float PI = MathF.PI, Deg2Rad = PI / 180, Rad2Deg = 180 / PI;
+  public const float Deg2Rad = MathF.PI / 180, Rad2Deg = 180 / MathF.PI;
   public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
   public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
   public static float Clamp01(float v) => Clamp(v, 0, 1);
   public static int RoundToInt(float v) => (int)Math.Round(v);
-  public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-  public static float Abs(float v) => Math.Abs(v);
-  public static float Min(float a, float b) => a < b ? a : b;
-  public static float Max(float a, float b) => a > b ? a : b;
 }
 
 /// <summary>Random is named by the plug-in (as an alias) but none of its members are called.</summary>

@@ -54,7 +54,6 @@ public sealed class GameObject : Object {
   public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
   public Component GetComponent(Type type) => parts.FirstOrDefault(c => !c.dead && type.IsInstanceOfType(c));
   public T[] GetComponents<T>() => parts.Where(c => !c.dead).OfType<T>().ToArray();
-  public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
   public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.Tree().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
   public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
   internal override void Kill() {
@@ -75,7 +74,6 @@ public class Component : Object {
   public string tag { get => go.tag; set => go.tag = value; }
   public T GetComponent<T>() => go.GetComponent<T>();
   public Component GetComponent(Type type) => go.GetComponent(type);
-  public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
   public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
   internal override void Kill() { if (this is not Transform) Remove(go.activeInHierarchy); }
   internal void Remove(bool on) {
@@ -125,19 +123,15 @@ public class Transform : Component, IEnumerable {
   public Quaternion localRotation { get; set; } = Quaternion.identity;
   public Vector3 localScale { get; set; } = Vector3.one;
   public Transform parent { get => p; set => SetParent(value); }
-  public Transform root => p == null ? this : p.root;
   public int childCount => kids.Count;
   public Transform GetChild(int index) => kids[index];
   public IEnumerator GetEnumerator() => kids.ToList().GetEnumerator();
   internal IEnumerable<Transform> Tree() => new[] { this }.Concat(kids.SelectMany(k => k.Tree()));
   public Vector3 position { get => p == null ? localPosition : p.TransformPoint(localPosition); set => localPosition = p == null ? value : p.InverseTransformPoint(value); }
   public Quaternion rotation { get => p == null ? localRotation : p.rotation * localRotation; set => localRotation = p == null ? value : Quaternion.Inverse(p.rotation) * value; }
-  public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-  public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+  public Vector3 eulerAngles => rotation.eulerAngles;
   public Vector3 lossyScale => p == null ? localScale : Vector3.Scale(p.lossyScale, localScale);
   public Vector3 forward => rotation * Vector3.forward;
-  public Vector3 right => rotation * Vector3.right;
-  public Vector3 up => rotation * Vector3.up;
   public Vector3 TransformPoint(Vector3 v) { var w = localPosition + localRotation * Vector3.Scale(localScale, v); return p == null ? w : p.TransformPoint(w); }
   public Vector3 InverseTransformPoint(Vector3 v) {
     var l = Quaternion.Inverse(localRotation) * ((p == null ? v : p.InverseTransformPoint(v)) - localPosition);
@@ -155,16 +149,7 @@ public class Transform : Component, IEnumerable {
     var ps = p == null ? Vector3.one : p.lossyScale;
     localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
   }
-  List<Transform> Siblings => p?.kids;
-  public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? 0;
-  public void SetSiblingIndex(int index) { var s = Siblings; if (s == null) return; s.Remove(this); s.Insert(Math.Clamp(index, 0, s.Count), this); }
-  public void SetAsFirstSibling() => SetSiblingIndex(0);
-  public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-  public Transform Find(string path) {
-    var t = this;
-    foreach (var part in path.Split('/')) { t = t.kids.FirstOrDefault(k => k.name == part); if (t == null) return null; }
-    return t;
-  }
+  public void SetAsLastSibling() { if (p != null) { p.kids.Remove(this); p.kids.Add(this); } }
   /// <summary>Runs a change to the hierarchy or to active flags, then fires Awake/OnEnable/OnDisable where activeInHierarchy changed.</summary>
   internal static void Change(Transform top, Action change) {
     var before = top.Tree().Select(t => (t.gameObject, t.gameObject.activeInHierarchy)).ToList();

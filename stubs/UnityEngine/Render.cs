@@ -39,21 +39,15 @@ public class Material : Object {
   public Shader shader { get; set; }
   public Material(Shader shader) { this.shader = shader; }
   public Material(Material source) { name = source.name; shader = source.shader; foreach (var p in source.props) props[p.Key] = p.Value; }
-  public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
   public bool HasProperty(string name) => props.ContainsKey(name);
-  public Color GetColor(string name) => props.TryGetValue(name, out var v) && v is Color c ? c : default;
   public void SetColor(string name, Color value) => props[name] = value;
   public Texture GetTexture(string name) => props.TryGetValue(name, out var v) ? v as Texture : null;
   public void SetTexture(string name, Texture value) => props[name] = value;
 }
 
-public class Texture : Object { public virtual int width { get; set; } public virtual int height { get; set; } }
-public sealed class Texture2D : Texture { public Texture2D(int width, int height) { this.width = width; this.height = height; } }
-public sealed class Sprite : Object {
-  public Texture2D texture { get; private set; }
-  public Rect rect { get; private set; }
-  public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
-}
+public class Texture : Object { }
+public sealed class Texture2D : Texture { public Texture2D(int width, int height) { } }
+public sealed class Sprite : Object { public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new(); }
 public sealed class Font : Object { }
 
 public sealed class Animator : Behaviour {
