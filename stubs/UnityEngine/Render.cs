@@ -59,14 +59,39 @@ public sealed class Animator : Behaviour {
 public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>(); }
 public sealed class Avatar : Object { }
 public sealed class AnimationEvent { public float time { get; set; } public string functionName { get; set; } }
-/// <summary>Length, looping and events are set by whoever builds the clip; sampling records the time and target it was given.</summary>
+public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
+/// <summary>Straight lines between keys (the engine's curves may also bend with tangents), held flat before the first and after the last.</summary>
+public sealed class AnimationCurve {
+  readonly Keyframe[] keys;
+  public AnimationCurve(params Keyframe[] keys) { this.keys = keys.OrderBy(k => k.time).ToArray(); }
+  public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+  public float Evaluate(float time) {
+    if (keys.Length == 0) return 0;
+    int i = Array.FindIndex(keys, k => k.time > time);
+    if (i <= 0) return keys[i < 0 ? ^1 : 0].value;
+    Keyframe a = keys[i - 1], b = keys[i]; return a.value + (b.value - a.value) * (time - a.time) / (b.time - a.time);
+  }
+}
+/// <summary>Length, looping and events are set by whoever builds the clip. Sampling poses the target's transforms from the
+/// clip's Transform curves ("localPosition.x/y/z" at a path of child names) and records the time it was given.</summary>
 public sealed class AnimationClip : Object {
+  readonly List<(string path, string property, AnimationCurve curve)> curves = new();
   public float length { get; set; }
   public bool isLooping { get; set; }
   public bool humanMotion { get; set; }
   public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
   public float LastSampleTime { get; private set; } = -1;
-  public GameObject LastSampled { get; private set; }
-  public void SampleAnimation(GameObject go, float time) { LastSampled = go; LastSampleTime = time; }
+  public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) { if (type == typeof(Transform)) curves.Add((relativePath, propertyName, curve)); }
+  public void SampleAnimation(GameObject go, float time) {
+    LastSampleTime = time;
+    foreach (var (path, property, curve) in curves) {
+      var t = go.transform;
+      foreach (var part in path.Split('/', StringSplitOptions.RemoveEmptyEntries)) t = t?.kids.FirstOrDefault(k => k.name == part);
+      if (t == null) continue;
+      var p = t.localPosition; float v = curve.Evaluate(time);
+      if (property == "localPosition.x") p.x = v; else if (property == "localPosition.y") p.y = v; else if (property == "localPosition.z") p.z = v; else continue;
+      t.localPosition = p;
+    }
+  }
 }
 }
