@@ -62,6 +62,9 @@ public sealed class GameSession : IDisposable {
         case "screen": Show(); break;
         case "key": Key(rest); break;
         case "click": Click(rest); break;
+        case "drag": Drag(string.Join(" ", a[1..^2]), F(a[^2]), F(a[^1])); break;
+        case "scroll": Scroll(F(a[1])); break;
+        case "look": Look(); break;
         case "type": Type(rest); break;
         case "wait": Steps((int)Math.Round(F(a[1]) / Frame)); break;
         case "move": Me.transform.position = Ground(a[1], a[2]); GameCamera.instance.Follow(); Engine.Step(Frame); break;
@@ -72,9 +75,9 @@ public sealed class GameSession : IDisposable {
         case "inventory": foreach (var i in Me.m_inventory.m_inventory) Print(i.m_stack + " x " + Localization.instance.Localize(i.m_shared.m_name) + " (" + i.m_dropPrefab?.name + ")"); Print(Me.m_inventory.m_inventory.Count + " / " + Me.m_inventory.m_width * Me.m_inventory.m_height + " slots used"); break;
         case "skills": foreach (var s in Me.m_skills.m_skillData) Print(s.Key + " " + s.Value); if (Me.m_skills.m_skillData.Count == 0) Print("No skills raised"); break;
         case "pins": foreach (var p in Minimap.instance.m_pins) Print(p.m_type + " \"" + p.m_name + "\" at (" + p.m_pos.x + ", " + p.m_pos.z + ")"); if (Minimap.instance.m_pins.Count == 0) Print("No pins"); break;
-        case "sounds": foreach (var s in AudioSource.Played) Print("played " + s); if (AudioSource.Played.Count == 0) Print("Nothing played"); AudioSource.Played.Clear(); break;
+        case "sounds": foreach (var s in AudioSource.Played) Print("played " + s.clip + (s.spatialBlend > 0 ? " at " + s.position : " flat")); if (AudioSource.Played.Count == 0) Print("Nothing played"); AudioSource.Played.Clear(); break;
         case "quit": Dispose(); break;
-        default: Print("Unknown command: " + a[0] + " (commands: screen, key, click, type, wait, move, face, spawn, attack, give, inventory, skills, pins, sounds, quit)"); break;
+        default: Print("Unknown command: " + a[0] + " (commands: screen, key, click, type, drag, scroll, wait, move, face, spawn, attack, look, give, inventory, skills, pins, sounds, quit)"); break;
       }
     } catch (Exception e) when (e is IndexOutOfRangeException or FormatException or OverflowException) { Print("Bad arguments: " + command); }
     // As the engine does, an exception thrown by what a command triggers (a click handler, say) is logged.
@@ -142,6 +145,7 @@ public sealed class GameSession : IDisposable {
       if (s.Kind == "button" && last?.Kind == "button" && s.Row == last.Row) lines[^1] += " " + text; else lines.Add(text);
       last = s;
     }
+    if (GUIManager.InputBlocked) lines.Add("(game input is blocked)");
     if (Menu.IsVisible()) lines.Add("(the game's pause menu is open)");
     if (Minimap.IsOpen()) lines.Add("(the game's map is open)");
     foreach (var l in lines.DefaultIfEmpty("(nothing on screen)")) Print(l);
@@ -152,6 +156,34 @@ public sealed class GameSession : IDisposable {
     var b = Screen().Where(s => s.Kind == "button" && Norm(s.Text) == Norm(label)).Skip(n - 1).FirstOrDefault()?.Part as Button;
     if (b == null || !b.interactable) { Print("No button labelled " + label); return; }
     EventSystem.current?.SetSelectedGameObject(b.gameObject); b.onClick.Invoke(); Engine.Step(Frame);
+  }
+  /// <summary>A pointer drag of DX,DY pixels from the button labelled, or the object named, LABEL; the handlers are found upward from it.</summary>
+  void Drag(string label, float dx, float dy) {
+    var front = GUIManager.CustomGUIFront;
+    var start = Screen().FirstOrDefault(s => s.Kind == "button" && Norm(s.Text) == Norm(label))?.Part.gameObject
+      ?? front?.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == label)?.gameObject;
+    if (start == null) { Print("Nothing named " + label); return; }
+    T On<T>() where T : class { for (var t = start.transform; t != null; t = t.parent) if (t.gameObject.GetComponents<MonoBehaviour>().OfType<T>().FirstOrDefault() is T h) return h; return null; }
+    var e = new PointerEventData(EventSystem.current) { delta = new Vector2(dx, dy) };
+    On<IBeginDragHandler>()?.OnBeginDrag(e); On<IDragHandler>()?.OnDrag(e); On<IEndDragHandler>()?.OnEndDrag(e); Engine.Step(Frame);
+  }
+  /// <summary>N wheel notches (up is positive) over the open menu, else over the first scroll view.</summary>
+  void Scroll(float notches) {
+    var all = GUIManager.CustomGUIFront?.GetComponentsInChildren<MonoBehaviour>().OfType<IScrollHandler>().Cast<MonoBehaviour>().ToList();
+    var view = all?.FirstOrDefault(m => InMenu(m.transform)) ?? all?.FirstOrDefault();
+    if (view == null) { Print("Nothing to scroll"); return; }
+    ((IScrollHandler)view).OnScroll(new PointerEventData(EventSystem.current) { scrollDelta = new Vector2(0, notches) }); Engine.Step(Frame);
+  }
+  static bool InMenu(Transform t) { for (; t != null; t = t.parent) if (t.name == "Menu") return true; return false; }
+  /// <summary>What stands within 40 m: position, facing, the meshes shown, the pose of its animated joint, health.</summary>
+  void Look() {
+    foreach (var g in Engine.Objects.Where(g => g.activeSelf && g != Me.gameObject && g.GetComponentsInChildren<Renderer>().Length > 0 && Vector3.Distance(g.transform.position, Me.transform.position) <= 40)) {
+      var joint = g.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "Visual" && t.childCount > 0)?.GetChild(0);
+      var c = g.GetComponent<Character>();
+      Print(g.name + " at " + g.transform.position + " facing " + Mathf.RoundToInt(g.transform.eulerAngles.y) + ": "
+        + string.Join(", ", g.GetComponentsInChildren<Renderer>().Select(r => (r as SkinnedMeshRenderer)?.sharedMesh ?? r.GetComponent<MeshFilter>()?.sharedMesh).Where(m => m != null).Select(m => m.name).Distinct())
+        + (joint == null ? "" : "; pose " + joint.localPosition.y.ToString("F3", CultureInfo.InvariantCulture)) + (c == null ? "" : "; health " + c.m_health + ", level " + c.m_level + (c.m_tamed ? ", tamed" : "")));
+    }
   }
   /// <summary>Fills the first input field below the longest label that starts the line; "\n" types a new line.</summary>
   void Type(string rest) {

@@ -19,10 +19,10 @@ sealed class WorldMaker {
     + "CapeDeerHide:Shoulder CapeTrollHide:Shoulder SwordBronze:OneHandedWeapon AxeBronze:OneHandedWeapon Club:OneHandedWeapon Battleaxe:TwoHandedWeapon Sledge:TwoHandedWeapon "
     + "KnuckleClaws:TwoHandedWeaponLeft Bow:Bow BowFineWood:Bow Hammer:Tool Hoe:Tool Torch:Torch ShieldWood:Shield ShieldBronzeBuckler:Shield "
     + "Hair1:Customization Hair2:Customization Beard1:Customization Beard2:Customization "
-    + "TrophyBoar:Trophy:20 TrophyNeck:Trophy:20 TrophyGreydwarf:Trophy:20 TrophyTroll:Trophy:20 TrophyEikthyr:Trophy:20 TrophyDverger:Trophy:20";
+    + "TrophyBoar:Trophy:20 TrophyNeck:Trophy:20 TrophyGreydwarf:Trophy:20 TrophyTroll:Trophy:20 TrophyEikthyr:Trophy:20 TrophyDverger:Trophy:20 TrophySkeleton:Trophy:20 TrophyGoblin:Trophy:20";
   /// <summary>Creatures as name:health:humanoid.</summary>
-  const string Creatures = "Boar:20: Neck:15: Greydwarf:40:h Troll:400:h Eikthyr:500: Dverger:100:h";
-  const string Sounds = "sfx_haldor_greet sfx_hildir_greet sfx_bogwitch_hello sfx_dverger_hello sfx_boar_idle sfx_troll_idle";
+  const string Creatures = "Boar:20: Neck:15: Greydwarf:40:h Skeleton:60:h Troll:400:h Goblin:80:h Eikthyr:500: Dverger:100:h";
+  const string Sounds = "sfx_haldor_greet sfx_hildir_greet sfx_bogwitch_hello sfx_dverger_hello sfx_boar_idle sfx_troll_idle sfx_rock_hit";
   static readonly string[] Bones = { "Hips", "Spine", "Head" };
   readonly Dictionary<string, Func<GameObject>> makers = new();
   readonly Shader shader = new() { name = "Standard" };
@@ -40,7 +40,7 @@ sealed class WorldMaker {
     foreach (var (name, stock) in new[] { ("Haldor", "HelmetLeather:1:80: Torch:5:20: ShieldWood:1:60: BowFineWood:1:400:defeated_eikthyr"), ("Hildir", "CapeDeerHide:1:150: HelmetBronze:1:300:"), ("BogWitch", "Resin:10:30:") })
       Add(name, () => Trader(name, stock));
     foreach (var name in Sounds.Split(' ')) Add(name, () => Sound(name));
-    Add("Player", MakePlayer);
+    Add("Player", MakePlayer); Add("Rock", Rock);
     foreach (var name in makers.Keys) {
       var g = makers[name](); g.transform.SetParent(prefabs.transform, false); g.SetActive(true);
       (name.StartsWith("sfx_") ? scene.m_nonNetViewPrefabs : scene.m_prefabs).Add(g); scene.m_namedPrefabs[name.GetHashCode()] = g;
@@ -93,12 +93,15 @@ sealed class WorldMaker {
   SkinnedMeshRenderer Skinned(Transform parent, string name, float height, Material material) {
     var bones = new List<Transform>(); var at = parent;
     foreach (var b in Bones) { at = Child(b, at); at.localPosition = new Vector3(0, height / 3, 0); bones.Add(at); }
-    var r = Child(name, parent).gameObject.AddComponent<SkinnedMeshRenderer>();
+    var r = Child("body", parent).gameObject.AddComponent<SkinnedMeshRenderer>();
     r.sharedMesh = Mesh(name, height); r.bones = bones.ToArray(); r.rootBone = parent; r.sharedMaterials = new[] { material }; return r;
   }
+  /// <summary>Each clip raises the visual's first child a little over its length, so a sampled pose shows.</summary>
   static void Animated(Transform visual, params string[] clips) {
-    visual.gameObject.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController {
-      animationClips = clips.Select(c => new AnimationClip { name = c, length = c == "Idle" ? 2 : 1, isLooping = c is "Idle" or "Walk" or "Sit" }).ToArray() };
+    var joint = visual.GetChild(0); float y = joint.localPosition.y;
+    visual.gameObject.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { animationClips = clips.Select(c => {
+      var clip = new AnimationClip { name = c, length = c == "Idle" ? 2 : 1, isLooping = c is "Idle" or "Walk" or "Sit" };
+      clip.SetCurve(joint.name, typeof(Transform), "localPosition.y", AnimationCurve.Linear(0, y, clip.length, y + (c == "Idle" ? .05f : .2f))); return clip; }).ToArray() };
   }
   GameObject Item(string name, ItemType type, int stack) {
     var g = Root(name); var d = g.AddComponent<ItemDrop>().m_itemData;
@@ -107,24 +110,29 @@ sealed class WorldMaker {
       m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(.5f, .5f)) }, m_armorMaterial = armor ? Material(name) : null };
     Localization.instance.m_words[d.m_shared.m_name.Substring(1)] = Regex.Replace(name, "(?<=[a-z])(?=[A-Z0-9])", " ");
     var attach = Child(armor ? "attach_skin" : "attach", g.transform);
-    if (armor) Skinned(attach, name + "_mesh", 1.2f, Material(name));
+    if (armor) Skinned(attach, name, 1.2f, Material(name));
     else { var m = Child(name + "_mesh", attach).gameObject; m.AddComponent<MeshFilter>().sharedMesh = Mesh(name, .3f); m.AddComponent<MeshRenderer>().sharedMaterials = new[] { Material(name, "_HairColor") }; }
     return g;
   }
   GameObject Creature(string name, float health, bool humanoid) {
     var g = Root(name); var c = humanoid ? g.AddComponent<Humanoid>() : g.AddComponent<Character>(); c.m_health = health;
-    var visual = Child("Visual", g.transform); Animated(visual, "Idle", "Walk", "Attack");
-    if (humanoid) Skinned(visual, "body", 1.8f, Material(name));
+    var visual = Child("Visual", g.transform);
+    if (humanoid) Skinned(visual, name, 1.8f, Material(name));
     else { var b = Child("body", visual).gameObject; b.AddComponent<MeshFilter>().sharedMesh = Mesh(name, 1f); b.AddComponent<MeshRenderer>().sharedMaterials = new[] { Material(name) }; }
-    return g;
+    Animated(visual, "Idle", "Walk", "Attack"); return g;
   }
   /// <summary>Stock as item:stack:price:required global key ("" for none).</summary>
   GameObject Trader(string name, string stock) {
     var g = Root(name); var t = g.AddComponent<Trader>();
     foreach (var s in stock.Split(' ').Select(s => s.Split(':')))
       t.m_items.Add(new Trader.TradeItem { m_prefab = ZNetScene.instance.GetPrefab(s[0]).GetComponent<ItemDrop>(), m_stack = int.Parse(s[1]), m_price = int.Parse(s[2]), m_requiredGlobalKey = s[3] });
-    var visual = Child("Visual", g.transform); Animated(visual, "Idle", "Talk"); Skinned(visual, "body", 1.9f, Material(name));
+    var visual = Child("Visual", g.transform); Skinned(visual, name, 1.9f, Material(name)); Animated(visual, "Idle", "Talk");
     return g;
+  }
+  /// <summary>An obstacle: a 2 m box that physics queries hit.</summary>
+  GameObject Rock() {
+    var g = Root("Rock"); var c = g.AddComponent<BoxCollider>(); c.center = Vector3.up; c.size = Vector3.one * 2;
+    g.AddComponent<MeshFilter>().sharedMesh = Mesh("Rock", 2); g.AddComponent<MeshRenderer>().sharedMaterials = new[] { Material("Rock") }; return g;
   }
   GameObject Sound(string name) {
     var g = Root(name); g.AddComponent<AudioSource>().playOnAwake = false;
@@ -134,12 +142,12 @@ sealed class WorldMaker {
   /// <summary>The player: VisEquipment over a skinned body with attach points, two body models.</summary>
   GameObject MakePlayer() {
     var g = Root("Player"); g.AddComponent<Player>().m_health = 100; var vis = g.AddComponent<VisEquipment>();
-    var visual = Child("Visual", g.transform); Animated(visual, "Idle", "Walk", "Run", "Sit", "Wave", "Cheer");
+    var visual = Child("Visual", g.transform);
     string[] skin = { "_SkinColor", "_HairColor", "_ChestTex", "_ChestBumpMap", "_ChestMetal", "_LegsTex", "_LegsBumpMap", "_LegsMetal" };
-    var body = vis.m_bodyModel = Skinned(visual, "body", 1.8f, Material("PlayerSkin", skin));
+    var body = vis.m_bodyModel = Skinned(visual, "Player", 1.8f, Material("PlayerSkin", skin)); Animated(visual, "Idle", "Walk", "Run", "Sit", "Wave", "Cheer");
     Transform spine = body.bones[1], head = body.bones[2];
     vis.m_helmet = Child("Helmet_attach", head); vis.m_rightHand = Child("RightHand_Attach", spine); vis.m_leftHand = Child("LeftHand_Attach", spine); vis.m_back = Child("BackShield_attach", spine);
-    vis.m_models = new[] { "Male", "Female" }.Select(n => new VisEquipment.PlayerModel { m_mesh = Mesh("body_" + n, 1.8f), m_baseMaterial = Material("PlayerSkin" + n, skin) }).ToArray();
+    vis.m_models = new[] { "Male", "Female" }.Select(n => new VisEquipment.PlayerModel { m_mesh = Mesh("Player " + n, 1.8f), m_baseMaterial = Material("PlayerSkin" + n, skin) }).ToArray();
     return g;
   }
 }
