@@ -93,7 +93,7 @@ public sealed class GameSession : IDisposable {
   }
   void Spawn(string[] a) {
     if (!world.Has(a[1])) { Print("Unknown prefab: " + a[1]); return; }
-    var g = world.Spawn(a[1], Ground(a[2], a[3]), false);
+    var g = world.Spawn(a[1], Ground(a[2], a[3]));
     if (g.GetComponent<Character>() is Character c) { if (a.Length > 4) c.m_level = int.Parse(a[4]); c.m_tamed = a.Contains("tamed"); }
     g.SetActive(true); Print("Spawned " + a[1] + " at (" + a[2] + ", " + a[3] + ")"); Engine.Step(Frame);
   }
@@ -155,7 +155,7 @@ public sealed class GameSession : IDisposable {
     int n = 1, hash = label.LastIndexOf(" #"); if (hash > 0 && int.TryParse(label.Substring(hash + 2), out n)) label = label.Substring(0, hash); else n = 1;
     var b = Screen().Where(s => s.Kind == "button" && Norm(s.Text) == Norm(label)).Skip(n - 1).FirstOrDefault()?.Part as Button;
     if (b == null || !b.interactable) { Print("No button labelled " + label); return; }
-    EventSystem.current?.SetSelectedGameObject(b.gameObject); b.onClick.Invoke(); Engine.Step(Frame);
+    EventSystem.current?.SetSelectedGameObject(b.gameObject); b.OnPointerClick(new PointerEventData(EventSystem.current)); Engine.Step(Frame);
   }
   /// <summary>A pointer drag of DX,DY pixels from the button labelled, or the object named, LABEL; the handlers are found upward from it.</summary>
   void Drag(string label, float dx, float dy) {
@@ -165,6 +165,7 @@ public sealed class GameSession : IDisposable {
     if (start == null) { Print("Nothing named " + label); return; }
     T On<T>() where T : class { for (var t = start.transform; t != null; t = t.parent) if (t.gameObject.GetComponents<MonoBehaviour>().OfType<T>().FirstOrDefault() is T h) return h; return null; }
     var e = new PointerEventData(EventSystem.current) { delta = new Vector2(dx, dy) };
+    if (On<IDragHandler>() == null) { Print("Nothing to drag at " + label); return; }
     On<IBeginDragHandler>()?.OnBeginDrag(e); On<IDragHandler>()?.OnDrag(e); On<IEndDragHandler>()?.OnEndDrag(e); Engine.Step(Frame);
   }
   /// <summary>N wheel notches (up is positive) over the open menu, else over the first scroll view.</summary>

@@ -54,7 +54,7 @@ sealed class WorldMaker {
     var cam = new GameObject("GameCamera", typeof(Camera)) { tag = "MainCamera" }; cam.AddComponent<GameCamera>().m_camera = cam.GetComponent<Camera>();
     new GameObject("EventSystem", typeof(EventSystem));
     var character = File.Exists(characterFile) ? JsonConvert.DeserializeObject<CharacterSave>(File.ReadAllText(characterFile)) : new CharacterSave { Id = System.Random.Shared.NextInt64(1, long.MaxValue) };
-    var body = Spawn("Player", Vector3.zero, false); Player = body.GetComponent<Player>(); Player.m_playerID = character.Id;
+    var body = Spawn("Player", Vector3.zero); Player = body.GetComponent<Player>(); Player.m_playerID = character.Id;
     foreach (var s in character.Items) if (db.GetItemPrefab(s.Prefab) is GameObject p) { var d = p.GetComponent<ItemDrop>().m_itemData.Clone(); d.m_stack = s.Stack; d.m_quality = s.Quality; d.m_durability = s.Durability; Player.m_inventory.m_inventory.Add(d); }
     foreach (var s in character.Skills) Player.m_skills.m_skillData[Enum.Parse<Skills.SkillType>(s.Key)] = s.Value;
     Player.m_localPlayer = Player; body.SetActive(true);
@@ -67,8 +67,8 @@ sealed class WorldMaker {
   }
   void Add(string name, Func<GameObject> make) => makers[name] = make;
   public bool Has(string prefab) => makers.ContainsKey(prefab);
-  /// <summary>A new live copy of a prefab, named as the game names copies.</summary>
-  public GameObject Spawn(string prefab, Vector3 at, bool wake = true) { var g = makers[prefab](); g.name = prefab + "(Clone)"; g.transform.position = at; g.SetActive(wake); return g; }
+  /// <summary>A new copy of a prefab, named as the game names copies; it wakes when the caller activates it.</summary>
+  public GameObject Spawn(string prefab, Vector3 at) { var g = makers[prefab](); g.name = prefab + "(Clone)"; g.transform.position = at; return g; }
 
   public void Save() {
     File.WriteAllText(worldFile, JsonConvert.SerializeObject(new WorldSave { Uid = ZNet.instance.GetWorldUID() }));
