@@ -7,7 +7,7 @@ namespace UnityEngine {
 /// <summary>The stand-in's own frame driver for a host program; Unity has no such class.</summary>
 public static class Engine {
   internal static readonly List<Object> doomed = new();
-  internal static readonly HashSet<KeyCode> held = new(), down = new(), queued = new();
+  internal static readonly HashSet<KeyCode> holding = new(), down = new(), queued = new();
   /// <summary>Layer names by index, as a project's tag manager would define them.</summary>
   public static readonly string[] Layers = BuiltinLayers();
   static string[] BuiltinLayers() { var l = new string[32]; l[0] = "Default"; l[1] = "TransparentFX"; l[2] = "Ignore Raycast"; l[4] = "Water"; l[5] = "UI"; return l; }
@@ -25,12 +25,12 @@ public static class Engine {
   /// <summary>GetKeyDown and GetKey report the key during the next Step only.</summary>
   public static void Press(KeyCode key) => queued.Add(key);
   /// <summary>GetKey reports a held key (such as a modifier) until released.</summary>
-  public static void Hold(KeyCode key, bool isHeld) { if (isHeld) held.Add(key); else held.Remove(key); }
+  public static void Hold(KeyCode key, bool held) { if (held) holding.Add(key); else holding.Remove(key); }
   /// <summary>Destroys every live object at once and resets time, input, screen, layers, event system and the audio log.</summary>
   public static void Reset() {
     foreach (var g in Objects) Object.DestroyImmediate(g);
     foreach (var o in Object.live.ToArray()) Object.DestroyImmediate(o);
-    doomed.Clear(); held.Clear(); down.Clear(); queued.Clear();
+    doomed.Clear(); holding.Clear(); down.Clear(); queued.Clear();
     Time.time = Time.unscaledTime = Time.deltaTime = 0; Time.frameCount = 0;
     Screen.width = 1920; Screen.height = 1080;
     BuiltinLayers().CopyTo(Layers, 0);
@@ -48,7 +48,7 @@ public static class Time {
 }
 
 public static class Input {
-  public static bool GetKey(KeyCode key) => Engine.held.Contains(key) || Engine.down.Contains(key);
+  public static bool GetKey(KeyCode key) => Engine.holding.Contains(key) || Engine.down.Contains(key);
   public static bool GetKeyDown(KeyCode key) => Engine.down.Contains(key);
 }
 
@@ -110,7 +110,7 @@ public static class Physics {
         float t1 = (a - o) / v, t2 = (b - o) / v;
         near = MathF.Max(near, MathF.Min(t1, t2)); far = MathF.Min(far, MathF.Max(t1, t2)); hit = near <= far;
       }
-      if (hit) return true;
+      if (hit && near > 0) return true;
     }
     return false;
   }

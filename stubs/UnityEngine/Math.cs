@@ -83,7 +83,7 @@ public struct Quaternion {
     var u = new Vector3(q.x, q.y, q.z); var t = Vector3.Cross(u, v) * 2;
     return v + t * q.w + Vector3.Cross(u, t);
   }
-  public static bool operator ==(Quaternion a, Quaternion b) => MathF.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w) > 1 - 1e-6f;
+  public static bool operator ==(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w > 1 - 1e-6f;
   public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
   public override bool Equals(object o) => o is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
   public override int GetHashCode() => HashCode.Combine(x, y, z, w);

@@ -41,7 +41,6 @@ public sealed class GameObject : Object {
     transform.go = this; parts.Add(transform);
     foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
   }
-  public GameObject gameObject => this;
   public bool activeSelf => active;
   public bool activeInHierarchy => active && (transform.p == null || transform.p.gameObject.activeInHierarchy);
   public void SetActive(bool value) { if (value != active) Transform.Change(transform, () => active = value); }
@@ -55,7 +54,6 @@ public sealed class GameObject : Object {
   public Component GetComponent(Type type) => parts.FirstOrDefault(c => !c.dead && type.IsInstanceOfType(c));
   public T[] GetComponents<T>() => parts.Where(c => !c.dead).OfType<T>().ToArray();
   public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.Tree().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
-  public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
   internal override void Kill() {
     if (dead) return;
     foreach (var t in transform.kids.ToArray()) t.gameObject.Kill();
@@ -141,7 +139,7 @@ public class Transform : Component, IEnumerable {
   public void SetParent(Transform parent) => SetParent(parent, true);
   public void SetParent(Transform parent, bool worldPositionStays) {
     if (parent == p) return;
-    for (var t = parent; t != null; t = t.p) if (t == this) throw new InvalidOperationException("SetParent would make a loop");
+    for (var t = parent; t != null; t = t.p) if (t == this) return;
     Vector3 pos = position, scale = lossyScale; var rot = rotation;
     Change(this, () => { p?.kids.Remove(this); p = parent; parent?.kids.Add(this); });
     if (!worldPositionStays) return;
@@ -197,6 +195,5 @@ public static class Resources {
     return (T)o;
   }
   public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.live.OfType<T>().ToArray();
-  public static Object[] FindObjectsOfTypeAll(Type type) => Object.live.Where(type.IsInstanceOfType).ToArray();
 }
 }

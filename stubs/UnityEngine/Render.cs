@@ -8,7 +8,6 @@ public class Renderer : Component {
   Material[] mats = Array.Empty<Material>();
   public bool enabled { get; set; } = true;
   public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
-  public Material sharedMaterial { get => mats.FirstOrDefault(); set => mats = new[] { value }; }
   internal virtual Mesh Shape => GetComponent<MeshFilter>()?.sharedMesh;
   internal virtual Transform Frame => transform;
   /// <summary>The mesh bounds carried into world space (an empty box at the transform without a mesh).</summary>
