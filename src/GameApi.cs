@@ -147,4 +147,13 @@ internal static class GameApi {
   /// </summary>
   internal sealed class InventoryUndo { private readonly InventorySnapshot snapshot; public InventoryUndo(){ var inventory=Inventory; snapshot=new InventorySnapshot(inventory,Get(inventory,"m_inventory") as IList); } public void Restore()=>snapshot.Restore(); }
   private static readonly Dictionary<string,Type> types=new(); private static readonly Dictionary<(Type,string),MemberInfo> members=new(); private static readonly Dictionary<(Type,string,Type,Type,Type,Type,int),MethodInfo> methods=new(); private static readonly Dictionary<string,List<string>> catalogs=new();
+  /// <summary>
+  /// Co-op messages travel as one JSON string over the routed RPC; peer 0 means everybody. An owner
+  /// of 0 is unknown.
+  /// </summary>
+  public static object Rpc=>Singleton("ZRoutedRpc");
+  public static long PeerId()=>Try(Singleton("ZNet"),"GetUID") is long id?id:0;
+  public static void Listen(string name,Action<long,string> handler)=>Call(Rpc,"Register",name,handler);
+  public static void Send(long peer,string name,string json)=>Call(Rpc,"InvokeRoutedRPC",peer,name,new object[]{json});
+  public static long Owner(Component c)=>c!=null&&T("ZNetView")!=null&&Try(Try(c.GetComponent(T("ZNetView")),"GetZDO"),"GetOwner") is long o?o:0;
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
@@ -191,17 +192,98 @@ namespace QuestForge
         private Npc cachedTarget;
         private Type jotunnGui;
         private MethodInfo jotunnBlockInput;
+        private float nextWorldRequest;
+        private object coopRpc;
         void TickCoop(Component local, float now)
         {
             coopHost = GameApi.IsHost(); coopOffline = GameApi.LocalOnly();
-            if (!coopHost && !coopOffline) throw new NotImplementedException("issue 8");
+            object rpc = GameApi.Rpc;
+            if (rpc == null) return;
+            if (rpc != coopRpc)
+            {
+                // A new connection gets a new nonce, so answers meant for an earlier one are dropped.
+                coopRpc = rpc; coopNonce = Guid.NewGuid().ToString("N"); remoteWorld = null; remoteEpoch = remoteRevision = ""; requestTimes.Clear(); nextWorldRequest = 0f;
+                GameApi.Listen("QuestForge_WorldRequest", AnswerWorld); GameApi.Listen("QuestForge_World", ReceiveWorld); GameApi.Listen("QuestForge_Kill", ReceiveKill);
+            }
+            if (coopHost || coopOffline || now < nextWorldRequest) return;
+            nextWorldRequest = now + 2f;
+            GameApi.Send(0L, "QuestForge_WorldRequest", JsonConvert.SerializeObject(new StateMessage { nonce = coopNonce }));
         }
-        void PublishWorld() { if (!coopOffline) throw new NotImplementedException("issue 8"); }
-        void ApplyRemoteWorld() { if (!coopHost) throw new NotImplementedException("issue 8"); }
-        bool OwnsCharacter(Component character) => throw new NotImplementedException("issue 8");
-        long AttackerPeer(Component attacker) => throw new NotImplementedException("issue 8");
-        void CreditLocal(string prefab, int level) => throw new NotImplementedException("issue 8");
-        void ReportKill(Component target, long owner, string prefab, int level) => throw new NotImplementedException("issue 8");
+        void AnswerWorld(long peer, string json)
+        {
+            try
+            {
+                float now = Time.unscaledTime;
+                if (!coopHost || hostJson == "" || (requestTimes.TryGetValue(peer, out float last) && now - last < 1f)) return;
+                requestTimes[peer] = now;
+                GameApi.Send(peer, "QuestForge_World", JsonConvert.SerializeObject(new StateMessage { nonce = JsonConvert.DeserializeObject<StateMessage>(json).nonce, epoch = hostEpoch, revision = hostRevision, worldId = GameApi.WorldId(), json = hostJson }));
+            }
+            catch (Exception e) { NetworkWarn(e); }
+        }
+        void ReceiveWorld(long peer, string json)
+        {
+            try
+            {
+                StateMessage m = JsonConvert.DeserializeObject<StateMessage>(json);
+                if (coopHost || m == null || m.nonce != coopNonce) return;
+                if (m.epoch != remoteEpoch || Revision(m.revision) > Revision(remoteRevision))
+                {
+                    remoteWorld = JsonConvert.DeserializeObject<WorldData>(m.json, JsonCodec.Settings) ?? throw new InvalidOperationException("Empty remote world");
+                    remoteEpoch = m.epoch; remoteRevision = m.revision; remoteWorldId = m.worldId; coopWorldDirty = true;
+                }
+                lastReply = Time.unscaledTime;
+            }
+            catch (Exception e) { NetworkWarn(e); }
+        }
+        void ReceiveKill(long peer, string json)
+        {
+            try
+            {
+                KillMessage m = JsonConvert.DeserializeObject<KillMessage>(json);
+                float now = Time.unscaledTime;
+                foreach (string k in killSeen.Where(x => now - x.Value > 60f).Select(x => x.Key).ToArray()) killSeen.Remove(k);
+                if (m == null || !ReadyToPlay() || m.killer != GameApi.PeerId() || m.epoch != CurrentEpoch || killSeen.ContainsKey(m.id)) return;
+                killSeen[m.id] = now;
+                CreditLocal(m.prefab, Math.Max(1, m.stars));
+            }
+            catch (Exception e) { NetworkWarn(e); }
+        }
+        string CurrentEpoch => coopHost ? hostEpoch : remoteEpoch;
+        static long Revision(string value) => long.TryParse(value, out long n) ? n : 0;
+        void PublishWorld()
+        {
+            // Loading a session opens a new epoch; each publish within it is a new revision.
+            if (session == null || hostEpoch == "") hostEpoch = Guid.NewGuid().ToString("N");
+            hostRevision = (Revision(hostRevision) + 1).ToString(); hostJson = JsonConvert.SerializeObject(world, JsonCodec.Settings);
+        }
+        void ApplyRemoteWorld()
+        {
+            // A newer world waits until the open menu closes.
+            if (coopHost || !coopWorldDirty || tab != "" || remoteWorld == null) return;
+            WorldData next = JsonCodec.Clone(remoteWorld);
+            foreach (string id in world.npcs.Concat(next.npcs).Select(n => n.id).Distinct().ToArray()) if (NpcJson(world, id) != NpcJson(next, id)) RefreshNpc(id);
+            world = next; appliedRevision = remoteRevision; coopWorldDirty = false; InvalidateMarkers();
+            if (Rules.CancelRetiredProgress(world, player) > 0) SavePlayer();
+        }
+        static string NpcJson(WorldData w, string id) => JsonConvert.SerializeObject(w.npcs.FirstOrDefault(n => n.id == id), JsonCodec.Settings);
+        bool OwnsCharacter(Component character) { long owner = GameApi.Owner(character); return owner != 0 && owner == GameApi.PeerId(); }
+        long AttackerPeer(Component attacker) => GameApi.Owner(attacker);
+        void CreditLocal(string prefab, int level)
+        {
+            int before = player.level;
+            XpRule rule = world.rules.FirstOrDefault(r => r.prefab == prefab);
+            Rules.Event(player, "Kill", prefab);
+            Rules.Grant(world, player, (int)Math.Min(int.MaxValue, (long)(rule?.xp ?? world.defaultXp) * level));
+            playerDirty = true;
+            if (player.level > before) NotifyLevelUp(before);
+        }
+        void ReportKill(Component target, long owner, string prefab, int level)
+        {
+            long self = GameApi.PeerId();
+            if (owner == self) { CreditLocal(prefab, level); return; }
+            // The id names the reporting peer and the creature, so a repeated report is credited once.
+            GameApi.Send(owner, "QuestForge_Kill", JsonConvert.SerializeObject(new KillMessage { epoch = CurrentEpoch, id = self + "/" + target.GetInstanceID(), prefab = prefab, stars = level, killer = owner }));
+        }
         void NetworkWarn(Exception e) { if (Time.unscaledTime >= nextDamageWarning) { nextDamageWarning = Time.unscaledTime + 10f; Logger.LogWarning("QuestForge co-op: " + e.Message); } }
     }
 }
