@@ -51,7 +51,9 @@ public sealed class GameSession : IDisposable {
   static string Norm(string s) => string.Join(" ", (s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries)).ToLowerInvariant();
   Vector3 Ground(string x, string z) { var p = new Vector3(F(x), 0, F(z)); ZoneSystem.instance.GetGroundHeight(p, out p.y); return p; }
 
-  public string Run(string command) {
+  /// <summary>Holds the network's lock (see ZNet.Sync) while the command runs.</summary>
+  public string Run(string command) { lock (ZNet.Sync) return Command(command); }
+  string Command(string command) {
     now.Clear();
     if (Ended) { Print("The game has ended"); return now.ToString(); }
     var a = (command ?? "").Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -70,7 +72,7 @@ public sealed class GameSession : IDisposable {
         case "move": Me.transform.position = Ground(a[1], a[2]); GameCamera.instance.Follow(); Engine.Step(Frame); break;
         case "face": { var d = Ground(a[1], a[2]) - Me.transform.position; Me.transform.rotation = Quaternion.Euler(0, MathF.Atan2(d.x, d.z) * Mathf.Rad2Deg, 0); GameCamera.instance.Follow(); Engine.Step(Frame); break; }
         case "spawn": Spawn(a); break;
-        case "attack": Attack(a[1]); break;
+        case "attack": Attack(a[1], a.Length > 3 && a[2] == "as" ? ZNet.instance.GetPlayerCharacter(a[3]) : Me); break;
         case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
         case "inventory": foreach (var i in Me.m_inventory.m_inventory) Print(i.m_stack + " x " + Localization.instance.Localize(i.m_shared.m_name) + " (" + i.m_dropPrefab?.name + ")"); Print(Me.m_inventory.m_inventory.Count + " / " + Me.m_inventory.m_width * Me.m_inventory.m_height + " slots used"); break;
         case "skills": foreach (var s in Me.m_skills.m_skillData) Print(s.Key + " " + s.Value); if (Me.m_skills.m_skillData.Count == 0) Print("No skills raised"); break;
@@ -97,13 +99,14 @@ public sealed class GameSession : IDisposable {
     if (g.GetComponent<Character>() is Character c) { if (a.Length > 4) c.m_level = int.Parse(a[4]); c.m_tamed = a.Contains("tamed"); }
     g.SetActive(true); Print("Spawned " + a[1] + " at (" + a[2] + ", " + a[3] + ")"); Engine.Step(Frame);
   }
-  /// <summary>One 25-damage hit every half second until the nearest such creature dies.</summary>
-  void Attack(string prefab) {
+  /// <summary>One 25-damage hit by the player, or a joined player's character, every half second until the nearest such creature dies.</summary>
+  void Attack(string prefab, Character by) {
+    if (by == null) { Print("No such player has joined"); return; }
     var target = Character.s_characters.Where(c => c != null && c != Me && !c.IsDead() && c.gameObject.activeInHierarchy && Name(c) == prefab)
-      .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
+      .OrderBy(c => Vector3.Distance(c.transform.position, by.transform.position)).FirstOrDefault();
     if (target == null) { Print("No living " + prefab + " here"); return; }
     int hits = 0;
-    while (target != null && !target.IsDead() && hits < 1000) { target.RPC_Damage(0, new HitData { m_damage = 25, m_attacker = Me }); hits++; Steps(15); }
+    while (target != null && !target.IsDead() && hits < 1000) { target.RPC_Damage(0, new HitData { m_damage = 25, m_attacker = by }); hits++; Steps(15); }
     Print("Hit " + prefab + " " + hits + " time(s)");
   }
   void Give(string prefab, int amount) {

@@ -15,11 +15,10 @@ public abstract class Singleton<T> : MonoBehaviour where T : Singleton<T> {
 }
 
 public class World { public string m_name; public long m_uid; }
-public class ZNetPeer { public long m_uid; }
-/// <summary>A local, closed, non-dedicated server.</summary>
-public class ZNet : Singleton<ZNet> {
+public partial class ZNetPeer { public long m_uid; }
+/// <summary>A non-dedicated server, local and closed unless Network.cs links it with other starts.</summary>
+public partial class ZNet : Singleton<ZNet> {
   public World m_world; public bool m_openServer; public List<ZNetPeer> m_peers = new();
-  public bool IsServer() => true;
   public bool IsDedicated() => false;
   public List<ZNetPeer> GetPeers() => m_peers;
   public World GetWorld() => m_world;

@@ -115,7 +115,7 @@ sealed class WorldMaker {
     return g;
   }
   GameObject Creature(string name, float health, bool humanoid) {
-    var g = Root(name); var c = humanoid ? g.AddComponent<Humanoid>() : g.AddComponent<Character>(); c.m_health = health;
+    var g = Root(name); var c = humanoid ? g.AddComponent<Humanoid>() : g.AddComponent<Character>(); c.m_health = health; g.AddComponent<ZNetView>();
     var visual = Child("Visual", g.transform);
     if (humanoid) Skinned(visual, name, 1.8f, Material(name));
     else { var b = Child("body", visual).gameObject; b.AddComponent<MeshFilter>().sharedMesh = Mesh(name, 1f); b.AddComponent<MeshRenderer>().sharedMaterials = new[] { Material(name) }; }
@@ -141,7 +141,7 @@ sealed class WorldMaker {
   }
   /// <summary>The player: VisEquipment over a skinned body with attach points, two body models.</summary>
   GameObject MakePlayer() {
-    var g = Root("Player"); g.AddComponent<Player>().m_health = 100; var vis = g.AddComponent<VisEquipment>();
+    var g = Root("Player"); g.AddComponent<Player>().m_health = 100; g.AddComponent<ZNetView>(); var vis = g.AddComponent<VisEquipment>();
     var visual = Child("Visual", g.transform);
     string[] skin = { "_SkinColor", "_HairColor", "_ChestTex", "_ChestBumpMap", "_ChestMetal", "_LegsTex", "_LegsBumpMap", "_LegsMetal" };
     var body = vis.m_bodyModel = Skinned(visual, "Player", 1.8f, Material("PlayerSkin", skin)); Animated(visual, "Idle", "Walk", "Run", "Sit", "Wave", "Cheer");
