@@ -327,9 +327,61 @@ namespace QuestForge
             { if(copy!=null) { copy.SetActive(false); UnityEngine.Object.Destroy(copy); } MotionWarn("viking-gear:"+name,"Viking item skipped: "+name+": "+ex.GetBaseException().Message); }
         }
         void ResetAssetBrowser(){ browserKind=""; browserCategory="All"; browserSelected=""; }
-        void BrowserBackTab()=>throw new NotImplementedException("issue 6");
-        void BuildAssetBrowser()=>throw new NotImplementedException("issue 6");
-        void ModelFields(Npc n)=>throw new NotImplementedException("issue 6");
-        void GreetingFields(Npc n)=>throw new NotImplementedException("issue 6");
+        void BrowserBackTab(){ NavTabs(new[]{"Back"}, "", v=>{ choices=null; ResetAssetBrowser(); }); }
+        void BuildAssetBrowser()
+        {
+            bool greetings=browserKind=="greeting";
+            NavTabs(greetings?BrowseRules.Categories.Concat(new[]{CustomGreetingRules.Category}).ToArray():BrowseRules.Categories, browserCategory, v=>{ browserCategory=v; choiceIndex=0; });
+            Label(choiceTitle,true,34);
+            Field("Search (then click Filter)", search, v=>search=v);
+            Btn("Filter", ()=>{ choiceIndex=0; MarkUiDirty(true); });
+            // Greetings keep only greeting-like game sounds; custom greetings always count as one.
+            string[] shown=choices.Where(x=>greetings?CustomGreetingRules.Matches(x,browserCategory,search,true):BrowseRules.Matches(x,browserCategory,search,false)).ToArray();
+            choiceIndex=Mathf.Clamp(choiceIndex,0,Math.Max(0,(shown.Length-1)/12));
+            foreach(string item in shown.Skip(choiceIndex*12).Take(12)) { string entry=item; MakeButton(Row("Button",38), CustomGreetingRules.Display(entry)+(greetings?"":" ("+BrowseRules.Category(entry)+")"), ()=>browserSelected=entry, true, entry==browserSelected); }
+            if(shown.Length==0) Label("Nothing matches.",false,34);
+            Pages(shown.Length,12,choiceIndex,p=>choiceIndex=p);
+            if(browserSelected=="") return;
+            SectionLine(); string chosen=browserSelected;
+            if(greetings) { Label("Selected: "+CustomGreetingRules.Display(chosen),false,34); Btn("Preview",()=>PlayGreeting(chosen,GameApi.Player.transform.position,true)); }
+            else ModelPreview(chosen);
+            // Like the plain chooser, the callback is read and the chooser closed before it runs.
+            Btn("Choose: "+CustomGreetingRules.Display(chosen), ()=>{ Action<string> cb=onChoice; choices=null; ResetAssetBrowser(); cb(chosen); });
+        }
+        /// <summary>
+        /// The first trophy of the model that has an item icon, cached per model (null too);
+        /// without one a "?" stands in.
+        /// </summary>
+        void ModelPreview(string model)
+        {
+            Sprite icon; if(!modelIcons.TryGetValue(model,out icon)) modelIcons[model]=icon=BrowseRules.TrophyCandidates(model).Select(ItemIcon).FirstOrDefault(x=>x!=null);
+            RectTransform row=Row("Model preview",64), image=Node("Icon",row), text=Node("Text",row);
+            Bounds(image,Vector2.zero,new Vector2(0,1),Vector2.zero,new Vector2(64,0)); Bounds(text,Vector2.zero,Vector2.one,new Vector2(72,0),Vector2.zero);
+            if(icon!=null) { Image i=ImageAt(image,Color.white); GameApi.Try(i,"set_sprite",icon); GameApi.Try(i,"set_preserveAspect",true); } else TextAt(image,"?",20,gold,TextAnchor.MiddleCenter);
+            TextAt(text,model+" ("+BrowseRules.Category(model)+")",20,pale);
+        }
+        void ModelFields(Npc n)
+        {
+            Label("Model",true,34); ModelPreview(n.model);
+            Btn("Browse models...", ()=>{ Choose("Choose model",GameApi.Catalog("model"),v=>n.model=v); browserKind="model"; });
+        }
+        void GreetingFields(Npc n)
+        {
+            Label("Greeting: "+(string.IsNullOrEmpty(n.greetingSound)?"None":CustomGreetingRules.Display(n.greetingSound)),true,34);
+            Btn("Browse greetings...", ()=>{ Choose("Choose greeting",GreetingCatalog().Concat(CustomGreetingRules.Names),v=>n.greetingSound=v); browserKind="greeting"; });
+            if(string.IsNullOrEmpty(n.greetingSound)) return;
+            Btn("Preview greeting", ()=>PlayGreeting(n.greetingSound,GameApi.Player.transform.position,true));
+            Btn("Clear greeting", ()=>n.greetingSound="");
+        }
+        /// <summary>
+        /// The game's sfx_ sound prefabs, read once per session.
+        /// </summary>
+        List<string> GreetingCatalog()
+        {
+            if(greetingCatalog!=null) return greetingCatalog;
+            var names=new List<string>();
+            if(GameApi.Get(GameApi.Singleton("ZNetScene"),"m_prefabs") is System.Collections.IEnumerable all) foreach(object value in all) if(value is GameObject g && g!=null && g.name.StartsWith("sfx_",StringComparison.OrdinalIgnoreCase)) names.Add(g.name);
+            return greetingCatalog=names.Distinct().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).ToList();
+        }
     }
 }

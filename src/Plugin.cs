@@ -266,5 +266,15 @@ public partial class Plugin:BaseUnityPlugin{
     void MotionWarn(string key,string message){if(motionWarnings.Add(key))Logger.LogWarning("QuestForge NPC animation: "+message);}
     void StopGreeting(){GameObject g=greetingObject;greetingObject=null;greetingIsPreview=false;greetingUntil=0;if(g!=null){g.SetActive(false);UnityEngine.Object.Destroy(g);}}
     void TickGreeting(float now){if(greetingObject!=null&&now>=greetingUntil)StopGreeting();}
-    bool PlayCustomGreeting(string name,Vector3 position,bool preview)=>throw new NotImplementedException("issue 6");
+    /// <summary>
+    /// The shipped clip sounds/<name>.wav is read like the event sounds; a missing or invalid file
+    /// throws into PlayGreeting's catch, which stops the greeting and warns.
+    /// </summary>
+    bool PlayCustomGreeting(string name,Vector3 position,bool preview){
+        AudioClip clip=LoadQuestClip(name,QuestSoundPath(name));StopGreeting();
+        GameObject audio=greetingObject=new GameObject("QuestForge greeting audio");greetingIsPreview=preview;audio.transform.position=position;AudioSource source=audio.AddComponent<AudioSource>();
+        GameApi.Try(source,"set_playOnAwake",false);GameApi.Try(source,"set_loop",false);GameApi.Try(source,"set_spatialBlend",preview?0f:1f);GameApi.Call(source,"set_clip",clip);GameApi.Call(source,"Play");
+        float length=GameApi.Get(clip,"length") is float seconds?seconds:8f,pitch=GameApi.Get(source,"pitch") is float p?Math.Max(.1f,Math.Abs(p)):1f;greetingUntil=Time.unscaledTime+Math.Min(120,Math.Max(1,length/pitch+.5f));
+        return true;
+    }
 }}
