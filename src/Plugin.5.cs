@@ -264,14 +264,54 @@ public partial class Plugin : BaseUnityPlugin {
     private void Pick(string label, string value, IEnumerable<string> options, Action<string> cb) { Label(label); Btn(string.IsNullOrEmpty(value)?"Choose...":Display(value), () => Choose(label,options,cb)); }
 
 
-    private void NavTabs(string[] labels, string selected, Action<string> onSelect) => throw new NotImplementedException("issue 5");
-    private void ResetNavigation() => throw new NotImplementedException("issue 5");
-    private void FinishNavigation() => throw new NotImplementedException("issue 5");
-    private void SetFooterAction(string label, Action action) => throw new NotImplementedException("issue 5");
+    /// <summary>
+    /// Each call adds one row of tabs under the header, so nested tab sets stack downward and
+    /// navY grows by 44 per row.
+    /// </summary>
+    private void NavTabs(string[] labels, string selected, Action<string> onSelect) {
+        var row=Node("Tab row", navigation); Bounds(row,new Vector2(0,1),new Vector2(1,1),new Vector2(0,-navY-40),new Vector2(0,-navY)); navY+=44;
+        for(var i=0;i<labels.Length;i++) { string label=labels[i]; var r=Node("Tab "+label, row); Bounds(r,new Vector2(i/(float)labels.Length,0),new Vector2((i+1)/(float)labels.Length,1),new Vector2(2,0),new Vector2(-2,0)); MakeButton(r,label,() => { onSelect(label); MarkUiDirty(); },true,label==selected); }
+    }
+    private void ResetNavigation() { for(var i=navigation.childCount-1;i>=0;i--) { var c=navigation.GetChild(i); c.gameObject.SetActive(false); Destroy(c.gameObject); } navY=0; footerAction=null; }
+    /// <summary>
+    /// Up and Down share the footer with Save when a footer action is set, and fill it otherwise.
+    /// </summary>
+    private void FinishNavigation() {
+        Bounds(navigation,new Vector2(0,1),new Vector2(1,1),new Vector2(16,-75-navY),new Vector2(-16,-75));
+        Bounds(scrollArea,Vector2.zero,Vector2.one,new Vector2(16,60),new Vector2(-42,-75-navY));
+        if(scrollbarTrack!=null) Bounds(scrollbarTrack,new Vector2(1,0),Vector2.one,new Vector2(-38,60),new Vector2(-16,-75-navY));
+        float split=footerAction!=null ? .4f : 1f;
+        Bounds(footerUp,Vector2.zero,new Vector2(split/2,1),Vector2.zero,new Vector2(-4,0)); Bounds(footerDown,new Vector2(split/2,0),new Vector2(split,1),new Vector2(4,0),new Vector2(footerAction!=null?-4:0,0)); Bounds(footerSave,new Vector2(split,0),Vector2.one,new Vector2(4,0),Vector2.zero);
+        footerUp.gameObject.SetActive(true); footerDown.gameObject.SetActive(true); footerSave.gameObject.SetActive(footerAction!=null);
+    }
+    private void SetFooterAction(string label, Action action) { footerAction=action; footerSaveText.text=label; footerSave.gameObject.SetActive(true); }
     private void LoadScrollSettings() => scrollSpeed = Config.Bind("Interface", "ScrollSpeed", 30f, "Mouse wheel scroll speed of the menus.");
-    private float EffectiveScrollSpeed() => throw new NotImplementedException("issue 5");
-    private void CreateScrollBar(RectTransform menu) => throw new NotImplementedException("issue 5");
+    private float EffectiveScrollSpeed() => Mathf.Clamp(scrollSpeed.Value, 1, 200);
+    /// <summary>
+    /// The bar fills the 42 px margin right of the scroll area. Unity's Scrollbar drags its handle
+    /// and keeps it in step with menuScroll both ways.
+    /// </summary>
+    private void CreateScrollBar(RectTransform menu) {
+        scrollbarTrack=Node("Scroll bar", menu); Bounds(scrollbarTrack,new Vector2(1,0),Vector2.one,new Vector2(-38,60),new Vector2(-16,-75)); ImageAt(scrollbarTrack,ink,true);
+        var area=Node("Sliding area", scrollbarTrack); Stretch(area,2); var handle=Node("Handle", area); Stretch(handle);
+        var scrollbar=scrollbarTrack.gameObject.AddComponent<Scrollbar>(); scrollbar.handleRect=handle; scrollbar.targetGraphic=ImageAt(handle,bronze,true); scrollbar.direction=Scrollbar.Direction.BottomToTop;
+        menuScroll.verticalScrollbar=scrollbar;
+    }
     private void LoadKeys() { talkKey = Config.Bind("Keys", "Talk", KeyCode.E, "Talk to or trade with the NPC you look at (the game's Use key).").Value; adminKey = Config.Bind("Keys", "Admin", KeyCode.F7, "Open the world editor (host only).").Value; journalKey = Config.Bind("Keys", "Journal", KeyCode.J, "Open the quest journal.").Value; }
-    private void InterfaceSettings() => throw new NotImplementedException("issue 5");
-    private void ResetQuestSection() { questSection = "General"; objectiveIndex = 0; rewardPage = 0; }
+    /// <summary>
+    /// Setting a config value writes the .cfg file, so each change is kept at once.
+    /// </summary>
+    private void InterfaceSettings() {
+        Label("Interface", true); Label("Changes apply at once and are saved to the config file.", false);
+        ToggleField("XP HUD", showHud.Value, v => showHud.Value=v);
+        ToggleField("NPC markers and talk prompt", showMarkers.Value, v => showMarkers.Value=v);
+        ToggleField("Quest helper map pins", showQuestHelper.Value, v => showQuestHelper.Value=v);
+        ToggleField("Quest progress notices", showQuestNotices.Value, v => showQuestNotices.Value=v);
+        ToggleField("Level-up effect", showLevelEffect.Value, v => showLevelEffect.Value=v);
+        ToggleField("Quest event sounds", questSoundsEnabled.Value, v => questSoundsEnabled.Value=v);
+        ToggleField("Level-up sound", levelUpSoundEnabled.Value, v => levelUpSoundEnabled.Value=v);
+        ToggleField("NPC animation", animateNpcs.Value, v => animateNpcs.Value=v);
+        Number("Menu scroll speed (1-200)", Mathf.RoundToInt(EffectiveScrollSpeed()), v => { scrollSpeed.Value=v; menuScroll.scrollSensitivity=EffectiveScrollSpeed(); }, 1, 200);
+    }
+    private void ResetQuestSection() { questSection = "General"; objectiveIndex = 0; rewardPage = 0; deleteQuestId = ""; }
 }
