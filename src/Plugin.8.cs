@@ -374,13 +374,18 @@ namespace QuestForge
             Btn("Clear greeting", ()=>n.greetingSound="");
         }
         /// <summary>
-        /// The game's sfx_ sound prefabs, read once per session.
+        /// The game's sfx_ sound prefabs from the scene's three prefab collections (dictionaries by
+        /// value), read once per session.
         /// </summary>
         List<string> GreetingCatalog()
         {
             if(greetingCatalog!=null) return greetingCatalog;
-            var names=new List<string>();
-            if(GameApi.Get(GameApi.Singleton("ZNetScene"),"m_prefabs") is System.Collections.IEnumerable all) foreach(object value in all) if(value is GameObject g && g!=null && g.name.StartsWith("sfx_",StringComparison.OrdinalIgnoreCase)) names.Add(g.name);
+            var names=new List<string>(); object scene=GameApi.Singleton("ZNetScene");
+            foreach(string field in new[]{"m_prefabs","m_nonNetViewPrefabs","m_namedPrefabs"})
+            {
+                object value=GameApi.Get(scene,field); var all=(value as System.Collections.IDictionary)?.Values??value as System.Collections.IEnumerable;
+                if(all!=null) foreach(object item in all) if(item is GameObject g && g!=null && g.name.StartsWith("sfx_",StringComparison.OrdinalIgnoreCase)) names.Add(g.name);
+            }
             return greetingCatalog=names.Distinct().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).ToList();
         }
     }

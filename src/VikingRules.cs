@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace QuestForge
 {
-	static class VikingRules {
+	public static class VikingRules {
 		static readonly string[] Poses={"Sit","Kneel","Wave","Cheer","Dance"};
 		/// <summary>
 		/// TickVikingMovement walks Follow player toward the player, Patrol and Guard to and fro,
