@@ -267,7 +267,7 @@ public partial class Plugin:BaseUnityPlugin{
     void StopGreeting(){GameObject g=greetingObject;greetingObject=null;greetingIsPreview=false;greetingUntil=0;if(g!=null){g.SetActive(false);UnityEngine.Object.Destroy(g);}}
     void TickGreeting(float now){if(greetingObject!=null&&now>=greetingUntil)StopGreeting();}
     /// <summary>
-    /// The shipped clip sounds/<name>.wav is read like the event sounds; a missing or invalid file
+    /// The shipped clip sounds/NAME.wav is read like the event sounds; a missing or invalid file
     /// throws into PlayGreeting's catch, which stops the greeting and warns.
     /// </summary>
     bool PlayCustomGreeting(string name,Vector3 position,bool preview){
