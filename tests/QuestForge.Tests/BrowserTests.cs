@@ -46,14 +46,15 @@ public class BrowserTests {
   [Fact]
   public void VikingWearsItsLookPatrolsWithinItsRadiusAndSitsInItsPose() {
     using var run = new GameRunner();
-    Npc(run, Viking + "|click Behaviour|click Idle|click Patrol|type Movement radius (m) 3");
+    Npc(run, Viking + "|click Male|click Female|click None #1|click Hair2|click None #1|click Beard1|click Default #2|click Red|click Equipment|click None #3|click AxeBronze|click Behaviour|click Idle|click Sit");
+    Assert.Matches(@"at \(0\.00, 0\.00, 2\.00\) facing 180: Hair2, Beard1, AxeBronze, Player Female, ArmorRagsChest, ArmorRagsLegs", run.Run("look"));
     run.Run("move 6 0");
-    Npc(run, Viking + "|click Appearance|click Male|click Female|click None #1|click Hair2|click None #1|click Beard1|click Default #2|click Red|click Equipment|click None #3|click AxeBronze|click Behaviour|click Idle|click Sit");
-    Assert.Matches(@"at \(6\.00, 0\.00, 2\.00\) facing 180: Hair2, Beard1, AxeBronze, Player Female, ArmorRagsChest, ArmorRagsLegs", run.Run("look"));
-    var z = Enumerable.Range(0, 8).Select(_ => float.Parse(Regex.Match(run.Run("wait 1", "look"), @"at \(-?0\.00, 0\.00, (-?[\d.]+)\)").Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
-    Assert.Contains(z, v => v < 0); Assert.All(z, v => Assert.InRange(v, -1.01f, 2f));
+    Npc(run, Viking + "|click Behaviour|click Idle|click Patrol|type Movement radius (m) 3");
+    // Patrol walks 3 m out along its facing (to z = -1) at once, rests there, then walks home.
+    var z = Enumerable.Range(0, 8).Select(i => float.Parse(Regex.Match(run.Run("wait " + (i == 0 ? 0 : 1), "look"), @"at \(6\.00, 0\.00, (-?[\d.]+)\)").Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+    Assert.True(z[0] < 0); Assert.All(z, v => Assert.InRange(v, -1.01f, 2f));
     // The Sit clip raises the joint 0.2 over its second, Idle only 0.05 over two.
-    Assert.Contains(Poses(run, "(6.00", 4), p => p > .7f);
+    Assert.Contains(Poses(run, "(0.00", 4), p => p > .7f);
   }
 
   [Fact]
