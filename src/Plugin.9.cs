@@ -253,7 +253,7 @@ namespace QuestForge
         void PublishWorld()
         {
             // Loading a session opens a new epoch; each publish within it is a new revision.
-            if (session == null || hostEpoch == "") hostEpoch = Guid.NewGuid().ToString("N");
+            if (session == null) hostEpoch = Guid.NewGuid().ToString("N");
             hostRevision = (Revision(hostRevision) + 1).ToString(); hostJson = JsonConvert.SerializeObject(world, JsonCodec.Settings);
         }
         void ApplyRemoteWorld()
