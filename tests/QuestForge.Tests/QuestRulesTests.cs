@@ -4,6 +4,8 @@ using System.Linq;
 using QuestForge;
 using Xunit;
 
+namespace QuestForge.Tests;
+
 public class QuestRulesTests
 {
     static RewardItem R(string p, int n) => new RewardItem { prefab = p, amount = n };
