@@ -12,7 +12,6 @@ namespace QuestForge
     }
     public static class RewardRules
     {
-        public const int MaxGold = 10000, MaxItems = 24, MaxAmount = 10000;
         public static bool IsGold(string prefab) { return string.Equals(prefab, "Coins", StringComparison.OrdinalIgnoreCase); }
         /// <summary>
         /// Older saves keep one reward in item/itemAmount. It counts only with a name and a positive amount.
@@ -65,10 +64,10 @@ namespace QuestForge
         public static string Validate(Quest q)
         {
             long gold = Gold(q);
-            if (gold < 0 || gold > MaxGold) return "Gold must be 0–10000.";
+            if (gold < 0 || gold > 10000) return "Gold must be 0–10000.";
             List<RewardItem> items = Items(q);
-            if (items.Count > MaxItems) return "At most 24 reward items.";
-            if (items.Any(i => i == null || string.IsNullOrWhiteSpace(i.prefab) || i.amount < 1 || i.amount > MaxAmount))
+            if (items.Count > 24) return "At most 24 reward items.";
+            if (items.Any(i => i == null || string.IsNullOrWhiteSpace(i.prefab) || i.amount < 1 || i.amount > 10000))
                 return "Choose an item and an amount of 1–10000 for each reward item.";
             if (items.Any(i => IsGold(i.prefab))) return "Coins cannot be an item reward. Use the gold field.";
             return null;
