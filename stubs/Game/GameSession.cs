@@ -189,12 +189,14 @@ public sealed class GameSession : IDisposable {
         + (joint == null ? "" : "; pose " + joint.localPosition.y.ToString("F3", CultureInfo.InvariantCulture)) + (c == null ? "" : "; health " + c.m_health + ", level " + c.m_level + (c.m_tamed ? ", tamed" : "")));
     }
   }
-  /// <summary>Fills the first input field below the longest label that starts the line; "\n" types a new line.</summary>
+  /// <summary>Fills the first input field below the longest label that starts the line ("LABEL #N TEXT": the Nth such label); "\n" types a new line.</summary>
   void Type(string rest) {
     var shown = Screen(); var label = shown.Where(s => s.Kind == "text" && (Norm(rest) + " ").StartsWith(Norm(s.Text) + " ")).OrderByDescending(s => Norm(s.Text).Length).FirstOrDefault();
+    string text = label == null ? "" : rest.Substring(Regex.Match(rest, @"^(\s*\S+){" + Norm(label.Text).Split(' ').Length + @"}\s*").Length);
+    var nth = Regex.Match(text, @"^#(\d+)\s*");
+    if (label != null && nth.Success) { label = shown.Where(s => s.Kind == "text" && Norm(s.Text) == Norm(label.Text)).ElementAtOrDefault(int.Parse(nth.Groups[1].Value) - 1); text = text.Substring(nth.Length); }
     var field = label == null ? null : shown.Skip(shown.IndexOf(label)).FirstOrDefault(s => s.Kind == "input")?.Part as InputField;
     if (field == null) { Print("No input field under " + rest); return; }
-    string text = rest.Substring(Regex.Match(rest, @"^(\s*\S+){" + Norm(label.Text).Split(' ').Length + @"}\s*").Length);
     EventSystem.current?.SetSelectedGameObject(field.gameObject); field.text = text.Replace("\\n", "\n"); Engine.Step(Frame);
   }
 
