@@ -93,7 +93,8 @@ internal static class GameApi {
   /// This list is not cached. It merges three scene collections, reading dictionaries by their
   /// values, removes duplicates by exact name and sorts ignoring case.
   /// </summary>
-  public static string[] EnemyXpCatalog(){ var found=new HashSet<string>(StringComparer.Ordinal); object scene=Singleton("ZNetScene"); void add(object value){ if(value is GameObject g && g != null && Has(g,"Character") && !Has(g,"Player")) found.Add(g.name); } foreach(var name in new[]{"m_prefabs","m_nonNetViewPrefabs","m_namedPrefabs"}){ object value=Get(scene,name); if(value is IDictionary dictionary){ foreach(var child in dictionary.Values) add(child); } else if(value is IEnumerable unity){ foreach(var child in unity) add(child); } } return found.OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).ToArray(); }
+  public static string[] EnemyXpCatalog(){ return ScenePrefabs().Where(g=>Has(g,"Character") && !Has(g,"Player")).Select(g=>g.name).Distinct(StringComparer.Ordinal).OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).ToArray(); }
+  public static IEnumerable<GameObject> ScenePrefabs(){ object scene=Singleton("ZNetScene"); foreach(var name in new[]{"m_prefabs","m_nonNetViewPrefabs","m_namedPrefabs"}){ object value=Get(scene,name); IEnumerable all=value is IDictionary dictionary ? dictionary.Values : value as IEnumerable; if(all!=null) foreach(var child in all) if(child is GameObject g && g != null) yield return g; } }
 
   public static object Inventory=>Call(Player,"GetInventory");
   /// <summary>

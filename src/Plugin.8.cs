@@ -374,19 +374,8 @@ namespace QuestForge
             Btn("Clear greeting", ()=>n.greetingSound="");
         }
         /// <summary>
-        /// The game's sfx_ sound prefabs from the scene's three prefab collections (dictionaries by
-        /// value), read once per session.
+        /// The game's sfx_ sound prefabs from the scene's prefab collections, read once per session.
         /// </summary>
-        List<string> GreetingCatalog()
-        {
-            if(greetingCatalog!=null) return greetingCatalog;
-            var names=new List<string>(); object scene=GameApi.Singleton("ZNetScene");
-            foreach(string field in new[]{"m_prefabs","m_nonNetViewPrefabs","m_namedPrefabs"})
-            {
-                object value=GameApi.Get(scene,field); var all=(value as System.Collections.IDictionary)?.Values??value as System.Collections.IEnumerable;
-                if(all!=null) foreach(object item in all) if(item is GameObject g && g!=null && g.name.StartsWith("sfx_",StringComparison.OrdinalIgnoreCase)) names.Add(g.name);
-            }
-            return greetingCatalog=names.Distinct().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).ToList();
-        }
+        List<string> GreetingCatalog()=>greetingCatalog??=GameApi.ScenePrefabs().Select(g=>g.name).Where(n=>n.StartsWith("sfx_",StringComparison.OrdinalIgnoreCase)).Distinct().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).ToList();
     }
 }
