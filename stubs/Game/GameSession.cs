@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -26,6 +27,7 @@ public sealed class GameSession : IDisposable {
   /// <summary>Everything printed since the start, log lines included.</summary>
   public string Output => all.ToString();
   public bool Ended { get; private set; }
+  bool realTime;
   Player Me => world.Player;
 
   public GameSession(string dataDir, string worldName = "Meadowvale", string playerName = "Viking", TextWriter echo = null) {
@@ -44,6 +46,11 @@ public sealed class GameSession : IDisposable {
     Steps(30);
   }
 
+  /// <summary>A linked start keeps time as the game does: a frame each 1/30 s of real time, between commands too, and `wait` lasts real seconds.</summary>
+  public void KeepRealTime() {
+    realTime = true; var clock = System.Diagnostics.Stopwatch.StartNew();
+    new Thread(() => { for (long frames = 0; !Ended; Thread.Sleep(10)) lock (ZNet.Sync) for (; !Ended && frames < clock.Elapsed.TotalSeconds / Frame; frames++) Engine.Step(Frame); }) { IsBackground = true }.Start();
+  }
   void Print(string line) { all.AppendLine(line); now.AppendLine(line); echo?.WriteLine(line); }
   void Steps(int frames) { for (int i = 0; i < frames; i++) Engine.Step(Frame); }
   static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -68,7 +75,7 @@ public sealed class GameSession : IDisposable {
         case "scroll": Scroll(F(a[1])); break;
         case "look": Look(); break;
         case "type": Type(rest); break;
-        case "wait": Steps((int)Math.Round(F(a[1]) / Frame)); break;
+        case "wait": if (realTime) Monitor.Wait(ZNet.Sync, TimeSpan.FromSeconds(Math.Max(0, F(a[1])))); else Steps((int)Math.Round(F(a[1]) / Frame)); break;
         case "move": Me.transform.position = Ground(a[1], a[2]); GameCamera.instance.Follow(); Engine.Step(Frame); break;
         case "face": { var d = Ground(a[1], a[2]) - Me.transform.position; Me.transform.rotation = Quaternion.Euler(0, MathF.Atan2(d.x, d.z) * Mathf.Rad2Deg, 0); GameCamera.instance.Follow(); Engine.Step(Frame); break; }
         case "spawn": Spawn(a); break;
@@ -201,7 +208,8 @@ public sealed class GameSession : IDisposable {
   }
 
   /// <summary>Saves the game's files, then ends the world: plug-ins first, then everything else.</summary>
-  public void Dispose() {
+  public void Dispose() { lock (ZNet.Sync) End(); }
+  void End() {
     if (Ended) return; Ended = true;
     world?.Save();
     foreach (var p in Chainloader.Plugins) if (p != null) UnityEngine.Object.DestroyImmediate(p.gameObject);

@@ -14,6 +14,7 @@ static class Program {
     }
     if (link != null) ZNet.s_link = link + " " + player;
     using var game = new GameSession(data, world, player, Console.Out);
+    if (link != null) game.KeepRealTime();
     bool piped = Console.IsInputRedirected;
     while (!game.Ended) {
       if (!piped) Console.Write("> ");

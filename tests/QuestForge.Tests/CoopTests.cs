@@ -36,11 +36,11 @@ public class CoopTests {
   }
 
   [Fact]
-  public void ClientGetsHostWorldAcceptsQuestSeesEditsGetsItsKillAndUnloadsWhenCutOff() {
+  public void ClientKeepsIdleHostWorldAcceptsQuestSeesEditsGetsItsKillAndUnloadsWhenCutOff() {
     using var host = Host();
-    host.Run(BoarHunt);
+    host.Run(BoarHunt); host.Session.KeepRealTime();
     using var guest = new Guest(ZNet.instance.m_port);
-    Assert.Contains("[E] Talk to Brynja", guest.Run("wait 3", "screen"));
+    Assert.Contains("[E] Talk to Brynja", guest.Run("wait 20", "screen"));
     guest.Run("key E", "click Accept quest", "key Escape");
     host.Run("wait 1", "spawn Boar 2 0", "attack Boar as Guest", "key F7", "click Edit: Brynja (Haldor)", "type Dialogue Welcome back.", "click Save NPC", "key Escape", "wait 2");
     Assert.Contains("Level 1  |  0 / 100 XP", host.Run("screen"));
