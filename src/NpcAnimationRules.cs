@@ -12,7 +12,7 @@ namespace QuestForge
         {
             string text = (name ?? "").ToLowerInvariant();
             foreach (string blocked in new[] { "attack", "walk", "run", "jump", "death", "dead", "die", "hit", "stagger", "sleep", "swim", "fly", "land", "turn", "combat", "alert", "aggro", "transition", "start", "end", "exit", "enter", "equip", "sit", "lie", "move", "spawn", "despawn", "roar", "taunt", "block", "dodge", "eat", "drink", "cast", "throw", "crouch", "sneak", "tpose", "t-pose" })
-                if (text.Contains(blocked)) return -1;
+                if (text.Replace("breath", "").Contains(blocked)) return -1;
             int score = text.Contains("idle") ? 100 : text.Contains("breath") ? 80 : text.Contains("stand") ? 60 : text.Contains("rest") ? 40 : -1;
             if (score < 0) return -1;
             if (text == "idle" || text == "idle_loop") score += 15;
