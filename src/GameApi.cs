@@ -88,7 +88,7 @@ internal static class GameApi {
   /// Kinds are "item", "enemy", and anything else for models (traders or non-player humanoids). The
   /// sorted list is cached per kind and shared until ResetCatalog, so callers must not change it.
   /// </summary>
-  public static List<string> Catalog(string kind){ if(catalogs.TryGetValue(kind,out var cached))return cached; var scene=Singleton("ZNetScene") as object; var set=new HashSet<string>(); if(Get(scene,"m_prefabs") is IEnumerable all) foreach(var value in all) if(value is GameObject g){ if(kind == "item" ? Has(g,"ItemDrop") : kind == "enemy" ? Has(g,"Character") && !Has(g,"Player") : Has(g,"Trader") || (Has(g,"Humanoid") && !Has(g,"Player"))) set.Add(g.name); } if(kind=="model"){ foreach(var essential in new[]{"Haldor","Hildir","BogWitch","Dverger","Viking (Player)"}) if(Prefab(essential)!=null)set.Add(essential); } return catalogs[kind]=set.OrderBy(x=>x).ToList(); }
+  public static List<string> Catalog(string kind){ if(catalogs.TryGetValue(kind,out var cached))return cached; var scene=Singleton("ZNetScene"); var set=new HashSet<string>(); if(Get(scene,"m_prefabs") is IEnumerable all) foreach(var value in all) if(value is GameObject g){ if(kind == "item" ? Has(g,"ItemDrop") : kind == "enemy" ? Has(g,"Character") && !Has(g,"Player") : Has(g,"Trader") || (Has(g,"Humanoid") && !Has(g,"Player"))) set.Add(g.name); } if(kind=="model"){ foreach(var essential in new[]{"Haldor","Hildir","BogWitch","Dverger","Viking (Player)"}) if(Prefab(essential)!=null)set.Add(essential); } return catalogs[kind]=set.OrderBy(x=>x).ToList(); }
   /// <summary>
   /// This list is not cached. It merges three scene collections, reading dictionaries by their
   /// values, removes duplicates by exact name and sorts ignoring case.

@@ -10,8 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Object = UnityEngine.Object;
-using UI = UnityEngine.UI;
-using UObject = UnityEngine.Object;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -262,6 +262,6 @@ public partial class Plugin : BaseUnityPlugin {
  /// <summary>
  /// Deactivated first for the same deferred-destroy reason.
  /// </summary>
- void RemoveMarker(string id){if(markers.TryGetValue(id,out var marker)){if(marker.root!=null){((Component)marker.root).gameObject.SetActive(false);UnityEngine.Object.Destroy(((Component)marker.root).gameObject);}markers.Remove(id);}}
+ void RemoveMarker(string id){if(markers.TryGetValue(id,out var marker)){if(marker.root!=null){marker.root.gameObject.SetActive(false);UnityEngine.Object.Destroy(marker.root.gameObject);}markers.Remove(id);}}
  void ClearMarkers(){foreach(var id in markers.Keys.ToArray())RemoveMarker(id);nextMarkers=0;}
 }

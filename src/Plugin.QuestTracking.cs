@@ -164,7 +164,7 @@ if(wanted.Count==0&&questPins.Count==0)return;
 object map=GameApi.Singleton("Minimap");
 Component mapComponent=map as Component;
 // Unity's overloaded == also treats a destroyed map component as null.
-if(mapComponent==null||mapComponent==null)
+if(mapComponent==null)
 {if(questPinMap!=null)ClearQuestPins();return;}
 // Pins from a previous map instance are dropped before pins are added to the new one.
 if(!ReferenceEquals(map,questPinMap)){ClearQuestPins();questPinMap=map;nextQuestPinCheck=now+1;}
