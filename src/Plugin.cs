@@ -200,22 +200,22 @@ public partial class Plugin:BaseUnityPlugin{
         Label("Set your own stock. Prices are total Coins per purchase; stock is unlimited.",false,65);
         // Caps the list at 100 offers and hides gold and items already listed. Jumps to the page
         // holding the new offer: the 7th offer with 3 per page goes to page 2.
-        if(d.merchantOffers.Count<100)Btn("+ Add item to sell",()=>Choose("Choose item to sell",GameApi.Catalog("item").Where(x=>!RewardRules.IsGold(x)&&!d.merchantOffers.Any(o=>o.prefab==x)),v=>{d.merchantOffers.Add(new MerchantOffer{prefab=v});merchantEditPage=(d.merchantOffers.Count-1)/3;}));
+        if(d.merchantOffers.Count<MerchantRules.MaxOffers)Btn("+ Add item to sell",()=>Choose("Choose item to sell",GameApi.Catalog("item").Where(x=>!RewardRules.IsGold(x)&&!d.merchantOffers.Any(o=>o.prefab==x)),v=>{d.merchantOffers.Add(new MerchantOffer{prefab=v});merchantEditPage=(d.merchantOffers.Count-1)/3;}));
         Btn("Copy ungated stock from selected Valheim trader",()=>ImportTraderStock(d));Label("Copy adds only new, unconditional native offers when available. Edit their prices below.",false,65);
         // Re-clamping after removals keeps the page in range. With no offers the page is 0.
         merchantEditPage=Mathf.Clamp(merchantEditPage,0,Math.Max(0,(d.merchantOffers.Count-1)/3));var rows=d.merchantOffers.Skip(merchantEditPage*3).Take(3).ToArray();
         // entry is a fresh local on each iteration, so each row's callbacks edit and remove only
         // their own offer.
-        for(int i=0;i<rows.Length;i++){var entry=rows[i];SectionLine();IconTextRow("Merchant item preview",entry.prefab,MerchantItemName(entry.prefab)+" ("+entry.prefab+")",44);Number("Quantity per purchase",entry.amount,v=>entry.amount=v,1,10000);Number("Gold price",entry.price,v=>entry.price=v,1,1000000);Btn("Remove offer",()=>d.merchantOffers.Remove(entry));}
+        for(int i=0;i<rows.Length;i++){var entry=rows[i];SectionLine();IconTextRow("Merchant item preview",entry.prefab,MerchantItemName(entry.prefab)+" ("+entry.prefab+")",44);Number("Quantity per purchase",entry.amount,v=>entry.amount=v,1,MerchantRules.MaxAmount);Number("Gold price",entry.price,v=>entry.price=v,1,MerchantRules.MaxPrice);Btn("Remove offer",()=>d.merchantOffers.Remove(entry));}
         if(d.merchantOffers.Count>3)Pages(d.merchantOffers.Count,3,merchantEditPage,p=>merchantEditPage=p);if(d.merchantOffers.Count==0)Label("No items yet. Add an item before opening the shop.",false,34);
     }
     void ImportTraderStock(Npc d){GameObject prefab=GameApi.Prefab(d.model);Type traderType=GameApi.T("Trader");Component trader=prefab==null||traderType==null?null:prefab.GetComponent(traderType);IEnumerable items=GameApi.Get(trader,"m_items")as IEnumerable;
         if(items==null){status="Native trader stock unavailable for this model. Add items manually.";return;}int copied=0;
         // Only offers whose required global key is exactly empty are copied; a null key is skipped
         // too. Import stops at the same 100-offer cap.
-        foreach(object i in items){if(d.merchantOffers.Count>=100)break;string requirement=GameApi.Get(i,"m_requiredGlobalKey")as string;if(requirement==null||requirement.Length!=0)continue;object value=GameApi.Get(i,"m_prefab");GameObject g=value as GameObject??(value as Component)?.gameObject;if(g==null||!GameApi.Has(g,"ItemDrop")||RewardRules.IsGold(g.name)||d.merchantOffers.Any(o=>o.prefab==g.name))continue;object stack=GameApi.Get(i,"m_stack");object price=GameApi.Get(i,"m_price");
+        foreach(object i in items){if(d.merchantOffers.Count>=MerchantRules.MaxOffers)break;string requirement=GameApi.Get(i,"m_requiredGlobalKey")as string;if(requirement==null||requirement.Length!=0)continue;object value=GameApi.Get(i,"m_prefab");GameObject g=value as GameObject??(value as Component)?.gameObject;if(g==null||!GameApi.Has(g,"ItemDrop")||RewardRules.IsGold(g.name)||d.merchantOffers.Any(o=>o.prefab==g.name))continue;object stack=GameApi.Get(i,"m_stack");object price=GameApi.Get(i,"m_price");
             // Uses the same 1–10000 quantity and 1–1000000 price ranges as the editor.
-            if(!(stack is int)||!(price is int)||(int)stack<1||(int)stack>10000||(int)price<1||(int)price>1000000||!GameApi.Catalog("item").Contains(g.name))continue;
+            if(!(stack is int)||!(price is int)||(int)stack<1||(int)stack>MerchantRules.MaxAmount||(int)price<1||(int)price>MerchantRules.MaxPrice||!GameApi.Catalog("item").Contains(g.name))continue;
             d.merchantOffers.Add(new MerchantOffer{prefab=g.name,amount=(int)stack,price=(int)price});copied++;}
         // Only the draft changes. Nothing applies until the NPC is saved.
         status="Copied "+copied+" native offers into draft. Save NPC to apply.";}
