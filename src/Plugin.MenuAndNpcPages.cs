@@ -17,7 +17,7 @@ namespace QuestForge
     /// NPC ids are tried before quest ids; an id matching neither is shown as is.
     /// </summary>
     string Display(string v) { Npc n = world.npcs.FirstOrDefault(x => x.id == v); if (n != null) return n.name; Quest q = world.quests.FirstOrDefault(x => x.id == v); if (q != null) return (tab == "Admin" || tab == "NPC Editor") ? QuestIdentity.Caption(q) : q.name; return v; }
-    void Choose(string title, IEnumerable<string> options, Action<string> cb) { ResetAssetBrowser(); choiceTitle=title; choices=options.Distinct().ToList(); search=""; choiceIndex=0; onChoice=cb; MarkUiDirty(true); }
+    void Choose(string title, IEnumerable<string> options, Action<string> cb) { ResetAssetBrowser(); choiceTitle=title; choices=options.Distinct().ToList(); search=""; choicePage=0; onChoice=cb; MarkUiDirty(true); }
     void BuildMenu()
     {
         // Scroll position is read before the rows are rebuilt; resetScroll jumps back to the top
@@ -38,18 +38,18 @@ namespace QuestForge
         else if (choices != null) {
             BrowserBackTab(); Label(choiceTitle,true,34);
             Field("Search (then click Filter)", search, v => search=v);
-            Btn("Filter", () => { choiceIndex=0; MarkUiDirty(true); });
+            Btn("Filter", () => { choicePage=0; MarkUiDirty(true); });
             // An entry matches on its displayed text or on its raw id.
             string[] filtered = choices.Where(x=>Display(x).IndexOf(search,StringComparison.OrdinalIgnoreCase)>=0 || x.IndexOf(search,StringComparison.OrdinalIgnoreCase)>=0).ToArray();
             // At least one page, so an empty result shows "Page 1 / 1"; 31 matches give (31+29)/30
             // = 2 pages. The clamp keeps the page valid after a narrower filter.
-            int pages=Math.Max(1,(filtered.Length+29)/30); choiceIndex=Mathf.Clamp(choiceIndex,0,pages-1);
-            Label("Page " + (choiceIndex + 1) + " / " + pages, false, 34);
+            int pages=Math.Max(1,(filtered.Length+29)/30); choicePage=Mathf.Clamp(choicePage,0,pages-1);
+            Label("Page " + (choicePage + 1) + " / " + pages, false, 34);
             // The callback is read and choices cleared before it runs, so a callback that opens
             // another chooser keeps its new list.
-            foreach(string item in filtered.Skip(choiceIndex*30).Take(30)) { string selected=item; Btn(Display(item), () => { Action<string> cb=onChoice; choices=null; cb(selected); MarkUiDirty(true); }); }
-            if(choiceIndex>0) Btn("Previous",()=>{ choiceIndex--; MarkUiDirty(true);});
-            if(choiceIndex+1<pages) Btn("Next",()=>{ choiceIndex++; MarkUiDirty(true);});
+            foreach(string item in filtered.Skip(choicePage*30).Take(30)) { string selected=item; Btn(Display(item), () => { Action<string> cb=onChoice; choices=null; cb(selected); MarkUiDirty(true); }); }
+            if(choicePage>0) Btn("Previous",()=>{ choicePage--; MarkUiDirty(true);});
+            if(choicePage+1<pages) Btn("Next",()=>{ choicePage++; MarkUiDirty(true);});
             Btn("Cancel", () => { choices=null; MarkUiDirty(true); });
         }
         else if (tab == "Admin") Admin();
@@ -183,7 +183,7 @@ namespace QuestForge
             string merchantError=MerchantRules.Validate(n); if(merchantError!=null){status=merchantError;return;}
             // Stock is compared by item name with coins, so any prefab named like coins is
             // rejected.
-            if(n.merchantEnabled){try{foreach(MerchantOffer bad in n.merchantOffers){if(GameApi.ItemName(bad.prefab)==GameApi.ItemName("Coins"))throw new InvalidOperationException("Coins cannot be sold.");}}catch(Exception e){status="Invalid merchant stock: "+e.Message;return;}}
+            if(n.merchantEnabled){try{foreach(MerchantOffer offer in n.merchantOffers){if(GameApi.ItemName(offer.prefab)==GameApi.ItemName("Coins"))throw new InvalidOperationException("Coins cannot be sold.");}}catch(Exception e){status="Invalid merchant stock: "+e.Message;return;}}
             bool creating=string.IsNullOrEmpty(n.id);
             // In the NPC editor the draft must be the NPC currently open; creating there is
             // refused.

@@ -60,7 +60,7 @@ public partial class Plugin : BaseUnityPlugin {
     throw new MissingMemberException("Animation anchor transform");
    npcMotion[n.id].anchorPosition=pos;npcMotion[n.id].anchorRotation=rot;
    // A random start phase keeps NPCs that share a model out of lockstep.
-   npcMotion[n.id].phase=(float)greetingRandom.NextDouble()*npcMotion[n.id].length;
+   npcMotion[n.id].phase=(float)random.NextDouble()*npcMotion[n.id].length;
   }catch(Exception e){npcMotion[n.id].failed=true;MotionWarn(n.model,"'"+n.model+"' stays static: "+e.GetBaseException().Message);}}
  /// <summary>
  /// Finds a public static generic method by name and arity whose instantiated parameters accept
@@ -98,7 +98,7 @@ public partial class Plugin : BaseUnityPlugin {
  void StartNpcMotion(NpcMotion m){
   // Idempotent. A failed motion is never retried.
   if(m.ready||m.failed||m.clip==null||m.anchor==null)return;
-  Type playable=null,output=null,extensions=null;
+  Type playableGraph=null,output=null,extensions=null;
   try{
    var animator=GameApi.T("UnityEngine.Animator");
    if(m.animator==null)m.animator=m.anchor.gameObject.AddComponent(animator);
@@ -109,13 +109,13 @@ public partial class Plugin : BaseUnityPlugin {
    var fireEvents=GameApi.Method(animator,"set_fireEvents",false);
    if(fireEvents!=null)fireEvents.Invoke(m.animator,new object[]{false});
    else if(GameApi.Get(m.clip,"events") is not Array eventList||eventList.Length!=0)throw new InvalidOperationException("cannot suppress animation events safely");
-   playable=GameApi.T("UnityEngine.Playables.PlayableGraph");
+   playableGraph=GameApi.T("UnityEngine.Playables.PlayableGraph");
    var clipPlayable=GameApi.T("UnityEngine.Animations.AnimationClipPlayable");
    output=GameApi.T("UnityEngine.Animations.AnimationPlayableOutput");
-   if(playable==null||clipPlayable==null||output==null)throw new MissingMemberException("Animation Playables");
-   m.destroy=GameApi.Method(playable,"Destroy")??throw new MissingMethodException("PlayableGraph.Destroy");
-   m.evaluate=GameApi.Method(playable,"Evaluate",0f)??throw new MissingMethodException("PlayableGraph.Evaluate");
-   m.graph=GameApi.Call(playable,"Create","QuestForge idle");
+   if(playableGraph==null||clipPlayable==null||output==null)throw new MissingMemberException("Animation Playables");
+   m.destroy=GameApi.Method(playableGraph,"Destroy")??throw new MissingMethodException("PlayableGraph.Destroy");
+   m.evaluate=GameApi.Method(playableGraph,"Evaluate",0f)??throw new MissingMethodException("PlayableGraph.Evaluate");
+   m.graph=GameApi.Call(playableGraph,"Create","QuestForge idle");
    m.playable=GameApi.Call(clipPlayable,"Create",m.graph,m.clip);
    var outputObject=GameApi.Call(output,"Create",m.graph,"NPC idle",m.animator);
    extensions=GameApi.T("UnityEngine.Playables.PlayableOutputExtensions");

@@ -375,19 +375,19 @@ namespace QuestForge
                 try
                 {
                     GameObject p=GameApi.EquipmentPrefab(name);if(p==null)return false;
-                    string item=GameApi.Get(GameApi.Get(GameApi.Get(p.GetComponent(GameApi.T("ItemDrop")),"m_itemData"),"m_shared"),"m_itemType")?.ToString()??"";
+                    string itemType=GameApi.Get(GameApi.Get(GameApi.Get(p.GetComponent(GameApi.T("ItemDrop")),"m_itemData"),"m_shared"),"m_itemType")?.ToString()??"";
                     switch(slot)
                     {
                         // Hair and beard are matched by name prefix, not by item type.
                         case "Hair":return name.StartsWith("Hair",StringComparison.OrdinalIgnoreCase);
                         case "Beard":return name.StartsWith("Beard",StringComparison.OrdinalIgnoreCase);
-                        case "Helmet":return item=="Helmet";
-                        case "Chest":return item=="Chest";
-                        case "Legs":return item=="Legs";
+                        case "Helmet":return itemType=="Helmet";
+                        case "Chest":return itemType=="Chest";
+                        case "Legs":return itemType=="Legs";
                         // Capes are items of type "Shoulder".
-                        case "Cape":return item=="Shoulder";
-                        case "Weapon":return new[]{"OneHandedWeapon","TwoHandedWeapon","TwoHandedWeaponLeft","Bow","Tool","Torch"}.Contains(item);
-                        case "Shield":return item=="Shield";
+                        case "Cape":return itemType=="Shoulder";
+                        case "Weapon":return new[]{"OneHandedWeapon","TwoHandedWeapon","TwoHandedWeaponLeft","Bow","Tool","Torch"}.Contains(itemType);
+                        case "Shield":return itemType=="Shield";
                         default:return false;
                     }
                 }catch{return false;}

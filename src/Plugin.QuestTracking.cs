@@ -72,7 +72,7 @@ if(q.skillLevels>0&&!GameApi.CanSkill(q.skill)){status="Skill API unavailable.";
 List<RewardItem> rewards=RewardRules.Resolve(q,rewardIndex);
 // Reward prefabs are looked up before any inventory change, so a lookup that throws aborts with
 // nothing to undo.
-foreach(RewardItem r0 in rewards)GameApi.Item(r0.prefab);
+foreach(RewardItem reward in rewards)GameApi.Item(reward.prefab);
 // Player snapshot used for rollback and for the level-up comparison after commit.
 before=JsonCodec.Clone(player);
 if(items.Any(x=>x.consume>0)||rewards.Count>0)undo=new GameApi.InventoryUndo();
@@ -281,13 +281,13 @@ byte[] pcm=new byte[n];Buffer.BlockCopy(d,44,pcm,0,n);return pcm;
 AudioClip LoadQuestClip(string name,string path)
 {
 AudioClip cached;if(questClips.TryGetValue(name,out cached)&&cached!=null)return cached;
-// samples is a byte count: 176400 bytes give 88200 floats and 44100 frames, one second.
-byte[] pcm=ReadSoundPcm(path);int samples=pcm.Length;float[] values=new float[samples/2];
+// 176400 bytes give 88200 floats and 44100 frames, one second.
+byte[] pcm=ReadSoundPcm(path);int byteCount=pcm.Length;float[] values=new float[byteCount/2];
 // Dividing by 32768 maps 16-bit samples into [-1, 1).
 for(int i=0;i<values.Length;i++)values[i]=BitConverter.ToInt16(pcm,i*2)/32768F;
-AudioClip clip=GameApi.Try(typeof(AudioClip),"Create",name,samples/4,2,44100,false) as AudioClip;
+AudioClip clip=GameApi.Try(typeof(AudioClip),"Create",name,byteCount/4,2,44100,false) as AudioClip;
 // Fallback for the Create overload that also takes reader callbacks.
-if(clip==null)clip=GameApi.Try(typeof(AudioClip),"Create",name,samples/4,2,44100,false,null,null) as AudioClip;
+if(clip==null)clip=GameApi.Try(typeof(AudioClip),"Create",name,byteCount/4,2,44100,false,null,null) as AudioClip;
 if(clip==null)throw new MissingMethodException("AudioClip.Create");
 try
 {

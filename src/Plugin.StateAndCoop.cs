@@ -82,7 +82,7 @@ namespace QuestForge
         /// One shared instance is reused, because several System.Random objects created close
         /// together can share a time-based seed and give the same sequence.
         /// </summary>
-        private readonly System.Random greetingRandom = new System.Random();
+        private readonly System.Random random = new System.Random();
         private readonly List<NpcMotion> nearbyMotion = new List<NpcMotion>();
         private sealed class MarkerView { public RectTransform root; public Text name, symbol; public Npc npc; }
         private readonly Dictionary<string,MarkerView> markers = new Dictionary<string,MarkerView>();
@@ -159,7 +159,7 @@ namespace QuestForge
         private ConfigEntry<float> scrollSpeed;
         private List<string> choices;
         private string choiceTitle="";
-        private int choiceIndex;
+        private int choicePage;
         private Action<string> onChoice;
         private int directoryPage, questDirectoryPage, npcQuestPage, objectiveIndex, journalPage, storyPage, rewardPage, merchantEditPage, merchantShopPage;
         private bool storyShowList;

@@ -144,13 +144,13 @@ namespace QuestForge
                 // stored yaw. Yaw is in degrees, with sin giving x and cos giving z. Other moving
                 // behaviours pick a random heading at 40–100 % of radius.
                 if(m.behaviour=="Patrol" || m.behaviour=="Guard") { m.patrolSide=!m.patrolSide; double heading=m.yaw*Math.PI/180.0; m.target=m.patrolSide?m.home+new Vector3((float)Math.Sin(heading)*radius,0,(float)Math.Cos(heading)*radius):m.home; }
-                else { double angle=greetingRandom.NextDouble()*Math.PI*2; float distance=radius*(0.4f+0.6f*(float)greetingRandom.NextDouble()); m.target=m.home+new Vector3((float)Math.Sin(angle)*distance,0,(float)Math.Cos(angle)*distance); }
+                else { double angle=random.NextDouble()*Math.PI*2; float distance=radius*(0.4f+0.6f*(float)random.NextDouble()); m.target=m.home+new Vector3((float)Math.Sin(angle)*distance,0,(float)Math.Cos(angle)*distance); }
                 m.hasTarget=true;
             }
             Vector3 toward=m.target-current; float remaining=(float)Math.Sqrt(toward.x*toward.x+toward.z*toward.z);
             // Arrival means within 0.35 m horizontally. The NPC then idles for 2–5 s. Because
             // remaining is at least 0.35 past this point, the divisions below are never by zero.
-            if(remaining<.35f) { m.hasTarget=false; m.waitUntil=now+2+(float)greetingRandom.NextDouble()*3; SetMotionClip(m,m.idleClip); return; }
+            if(remaining<.35f) { m.hasTarget=false; m.waitUntil=now+2+(float)random.NextDouble()*3; SetMotionClip(m,m.idleClip); return; }
             // Walking speed is 1.35 m/s, clamped so the step never overshoots the target. At delta
             // 0.02 the step is 0.027 m.
             float step=Math.Min(remaining,delta*1.35f);
@@ -213,8 +213,8 @@ namespace QuestForge
             // Copies the item's armour textures into the body material's prefixed slots, for
             // example _ChestTex, but only where the body shader has that slot.
             if(string.IsNullOrEmpty(item)) return; GameObject prefab=GameApi.EquipmentPrefab(item); if(prefab==null) return;
-            object itemData=GameApi.Get(GameApi.Get(GameApi.Get(prefab.GetComponent(GameApi.T("ItemDrop")),"m_itemData"),"m_shared"),"m_armorMaterial");
-            Material source=itemData as Material; if(source==null) return;
+            object armorMaterial=GameApi.Get(GameApi.Get(GameApi.Get(prefab.GetComponent(GameApi.T("ItemDrop")),"m_itemData"),"m_shared"),"m_armorMaterial");
+            Material source=armorMaterial as Material; if(source==null) return;
             foreach(Tuple<string,string> pair in new[]{ Tuple.Create("_MainTex",prefix+"Tex"), Tuple.Create("_BumpMap",prefix+"BumpMap"), Tuple.Create("_MetallicGlossMap",prefix+"Metal") })
             { object texture=GameApi.Try(source,"GetTexture",pair.Item1); object supported=GameApi.Try(body,"HasProperty",pair.Item2); if(texture!=null && supported is bool && (bool)supported) GameApi.Try(body,"SetTexture",pair.Item2,texture); }
         }
@@ -331,16 +331,16 @@ namespace QuestForge
         void BuildAssetBrowser()
         {
             bool greetings=browserKind=="greeting";
-            NavTabs(greetings?BrowseRules.Categories.Concat(new[]{CustomGreetingRules.Category}).ToArray():BrowseRules.Categories, browserCategory, v=>{ browserCategory=v; choiceIndex=0; });
+            NavTabs(greetings?BrowseRules.Categories.Concat(new[]{CustomGreetingRules.Category}).ToArray():BrowseRules.Categories, browserCategory, v=>{ browserCategory=v; choicePage=0; });
             Label(choiceTitle,true,34);
             Field("Search (then click Filter)", search, v=>search=v);
-            Btn("Filter", ()=>{ choiceIndex=0; MarkUiDirty(true); });
+            Btn("Filter", ()=>{ choicePage=0; MarkUiDirty(true); });
             // Greetings keep only greeting-like game sounds; custom greetings always count as one.
             string[] shown=choices.Where(x=>greetings?CustomGreetingRules.Matches(x,browserCategory,search,true):BrowseRules.Matches(x,browserCategory,search,false)).ToArray();
-            choiceIndex=Mathf.Clamp(choiceIndex,0,Math.Max(0,(shown.Length-1)/12));
-            foreach(string item in shown.Skip(choiceIndex*12).Take(12)) { string entry=item; MakeButton(Row("Button",38), CustomGreetingRules.Display(entry)+(greetings?"":" ("+BrowseRules.Category(entry)+")"), ()=>browserSelected=entry, true, entry==browserSelected); }
+            choicePage=Mathf.Clamp(choicePage,0,Math.Max(0,(shown.Length-1)/12));
+            foreach(string item in shown.Skip(choicePage*12).Take(12)) { string entry=item; MakeButton(Row("Button",38), CustomGreetingRules.Display(entry)+(greetings?"":" ("+BrowseRules.Category(entry)+")"), ()=>browserSelected=entry, true, entry==browserSelected); }
             if(shown.Length==0) Label("Nothing matches.",false,34);
-            Pages(shown.Length,12,choiceIndex,p=>choiceIndex=p);
+            Pages(shown.Length,12,choicePage,p=>choicePage=p);
             if(browserSelected=="") return;
             SectionLine(); string chosen=browserSelected;
             if(greetings) { Label("Selected: "+CustomGreetingRules.Display(chosen),false,34); Btn("Preview",()=>PlayGreeting(chosen,GameApi.Player.transform.position,true)); }

@@ -34,7 +34,7 @@ public partial class Plugin:BaseUnityPlugin{
             if(clips.Count==0)throw new InvalidOperationException("No accessible audio clip in "+name);
             // Any earlier greeting is stopped before the new object is created, so only one
             // greeting object exists at a time.
-            AudioClip clip=clips[greetingRandom.Next(clips.Count)];StopGreeting();
+            AudioClip clip=clips[random.Next(clips.Count)];StopGreeting();
             GameObject audio=greetingObject=new GameObject("QuestForge greeting audio");greetingIsPreview=preview;audio.transform.position=position;AudioSource source=audio.AddComponent<AudioSource>();
             // Copy the native source's output/routing settings; unsupported settings
             // are ignored by the guarded reflection helpers.
