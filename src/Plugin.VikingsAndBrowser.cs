@@ -125,8 +125,8 @@ namespace QuestForge
         private void TickVikingMovement(NpcMotion m,float now,float delta,Vector3 playerPos)
         {
             if(!m.viking || !VikingRules.Moves(m.behaviour) || m.walkClip==null || m.idleClip==null) return;
-            // Stands idle in offline co-op only when no menu tab is open, the NPC is not turned,
-            // time has advanced and the ground and obstacle checks exist.
+            // Walks only in offline co-op while no menu tab is open, the NPC is not turned, time
+            // has advanced and the ground and obstacle checks exist; otherwise it stands idle.
             if(!coopOffline || tab!="" || m.turned || delta<=0 || !MovementApi())
             { SetMotionClip(m,m.idleClip); return; }
             Vector3 current=m.position; float radius=m.radius;
